@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace DalbeDor.App.Views;
+
+public partial class CaisseView : UserControl
+{
+    public CaisseView()
+    {
+        InitializeComponent();
+    }
+}
