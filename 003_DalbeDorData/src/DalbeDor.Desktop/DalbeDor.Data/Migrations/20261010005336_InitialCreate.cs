@@ -6,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace DalbeDor.Data.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(DalbeDorDbContext))]
+    [Migration("20261010005336_InitialCreate")]
     public partial class InitialCreate : Migration
     {
     }

@@ -43,7 +43,7 @@ public static class ServiceCollectionExtensions
     public static DalbeDorDbContext OuvrirBaseSqlite(string cheminFichier)
     {
         var options = new DbContextOptionsBuilder<DalbeDorDbContext>()
-            .UseSqlite(new SqliteConnectionStringBuilder { DataSource = cheminFichier }.ToString())
+            .UseSqlite(new SqliteConnectionStringBuilder("Data Source=" + cheminFichier).ToString())
             .Options;
         return new DalbeDorDbContext(options);
     }
