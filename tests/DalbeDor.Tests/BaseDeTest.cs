@@ -29,7 +29,7 @@ public sealed class BaseDeTest : IDisposable
         };
         Nom = Config.CreerBaseJetable(etiquette);
         Config.Base = Nom;
-        Services = new ServiceCollection().AddDalbeDorData(Config.CreerSource()).BuildServiceProvider();
+        Services = DalbeDor.App.Composition.Construire(Config);
         if (initialiser)
             using (var db = Factory.CreateDbContext())
                 DbInitializer.InitialiserServeur(db, true, false);

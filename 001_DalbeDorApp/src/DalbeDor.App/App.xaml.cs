@@ -13,12 +13,25 @@ using Microsoft.EntityFrameworkCore;
 using DalbeDor.App.Services;
 using DalbeDor.App.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Windows.Threading;
+using DalbeDor.Domain.Entities;
+using DalbeDor.Domain.Enums;
+using WpfMessageBox = System.Windows.MessageBox;
+using WpfMessageBoxButton = System.Windows.MessageBoxButton;
+using WpfMessageBoxImage = System.Windows.MessageBoxImage;
+using WpfMessageBoxResult = System.Windows.MessageBoxResult;
 
 namespace DalbeDor.App;
 
+/// <summary>Application DalbeDor — services, thème, démarrage.</summary>
 public partial class App : Application
 {
-    private IServiceProvider? _services;
+    private ServiceProvider? _services;
+    private MainWindow? _window;
 
     public static IServiceProvider? Services => (Application.Current as App)?._services;
 
@@ -55,7 +68,6 @@ public partial class App : Application
 
     private SplashWindow? _attente;          // écran d'attente
     private bool _demarrageTermine;          // vrai dès que le démarrage a abouti
-    private bool _arretEnCours;              // arrêt en cours
 
     /// <summary>Ferme l'écran d'attente, trace l'erreur, l'affiche hors démarrage automatique, puis quitte.</summary>
     private void ArreterSurErreur(bool automatique, string titre, string message, int code, SplashWindow? attente)
@@ -82,9 +94,39 @@ public partial class App : Application
 
     protected override async void OnStartup(StartupEventArgs e)
     {
-        // Instance unique : mutex nommé pris dès le démarrage.
-        bool nouveau;
-        _instanceUnique = new System.Threading.Mutex(initiallyOwned: true, name: MutexHelper.MutexNomme(), createdNew: out nouveau);
+        base.OnStartup(e);
+
+        // Une erreur non interceptée ne doit jamais tuer l'appli en silence :
+        // hors démarrage (fermeture, action d'un bouton), l'utilisateur poursuit
+        // son travail — l'erreur est signalée pour recevoir le support.
+        DispatcherUnhandledException += (_, ex) =>
+        {
+            ex.Handled = true;
+            if (!_demarrageTermine)
+            {
+                // Pendant le démarrage, toutes les fenêtres déjà ouvertes sont fermées avant l'arrêt.
+                _arretEnCours = true;
+                foreach (var w in Windows.OfType<Window>().ToList())
+                {
+                    try { w.Close(); } catch { }
+                }
+                SignalerErreur(ex.Exception);
+                Shutdown(5);
+                return;
+            }
+            SignalerErreur(ex.Exception);
+        };
+
+        var testsSeulement = e.Args
+                .Where(a => a.StartsWith("--test", StringComparison.OrdinalIgnoreCase))
+                .ToArray();
+
+        // Une seule instance : la même machine ouvre une copie de plus (raccourci,
+        // relance) → la fenêtre existante passe au premier plan et la nouvelle se
+        // ferme.
+        bool nouveau = true;
+        if (testsSeulement.Length == 0)
+            _instanceUnique = new System.Threading.Mutex(initiallyOwned: true, name: Chemins.InstanceApp, createdNew: out nouveau);
 
         if (!nouveau)
         {
@@ -99,132 +141,136 @@ public partial class App : Application
 
         attente.Show();
 
-        // Vérification du réseau vers le PC principal.
-        if (Lectures.NomCalcul().StartsWith("DENT-01"))
-        {
-            Demarrage.AVertir("Poste support technique démarré sur le PC principal : registre des anciens logiciels non visé.");
-        }
-        var resultatConseiller = await DiagnosticReseauAuStart.VerifierAsync(_configServeur);
-        if (resultatConseiller == DiagnosticReseauAuStart.Resultat.AnnulationUtilisateur)
-        {
-            return; // Arrêt demandé par l'opératrice.
-        }
-
-        // Ouverture de la base locale.
-        DbContextOptions<DalbeDorDbContext> options;
         try
         {
-            options = MaBaseLocale.Options(_configServeur);
-        }
-        catch (Exception exModeNormal)
-        {
-            // PostgreSQL local absent ou service arrêté : l'état est affiché sur l'écran d'attente.
-            var afficheurIndispo = new AfficheursDemarrage.AfficheurEcranAttente(
-                Demarrage.TrouverAttente() ?? attente);
-            afficheurIndispo.AfficherEtat(
-                version: "DalbeDor " + MesBurettes.VersionDebarras(),
-                @base: "Base locale · indisponible",
-                licence: "En attente",
-                phrase: "Le service PostgreSQL du poste est arrêté ou absent — DalbeDor n'a pas pu ouvrir sa base locale. Vérifiez le service, puis fermez et relancez DalbeDor.",
-                detail: exModeNormal.Message,
-                drapeau: Demarrage.VersionCourante());
-            Demarrage.Operateur(Demarrage.ConstruireMessageOperateur(new List<Demarrage.EtapeStatut>{new Demarrage.EtapeStatut("base", Demarrage.Categorie.Echec, exModeNormal.Message)}));
-            return;
-        }
-
-            // Orchestre les sous-programmes et la base, affiche l'état final, puis bascule.
-            var orchestre = new Orchestrateur(options, _configServeur);
-            var resultatPrincipal = await orchestre.DemarrerAsync();
-
-            if (attente.IsVisible)
+            if (testsSeulement.Length > 0)
             {
-                attente.PrendreConnexion();
-                attente.Close();
-            }
-            var affichage = Demarrage.TrouverAttente() ?? attente;
-            new AfficheursDemarrage.AfficheurEcranAttente(affichage).AfficherEtat(
-                version: resultatPrincipal.Version,
-                @base: resultatPrincipal.Base,
-                licence: resultatPrincipal.Licence,
-                phrase: resultatPrincipal.Phrase,
-                detail: resultatPrincipal.Detail,
-                drapeau: resultatPrincipal.Drapeau);
-            if (Demarrage.Operateur(resultatPrincipal.Message) == MessageBoxResult.Yes)
-            {
-                OuvrirEmails.DemarrageWeb();
+                // Contrôleur d'automatisation : réservé au mode mono-PC.
+                if (ConfigServeur.Charger(Array.Empty<string>()) != null) { CodeFin(1); return; }
+                var factoryTest = PreparerBaseJetable();
+                if (factoryTest is null) { CodeFin(2); return; }
+                await Task.Run(() => PreparerBase(factoryTest));
+                new TestController(factoryTest, testsSeulement).Executer();
+                return;
             }
 
-            // Message d'abonnement : Oui = WhatsApp, Non = e-mail.
-            if (resultatPrincipal.AboMessage is not null && !string.IsNullOrWhiteSpace(resultatPrincipal.AboMessage.Text))
+            var config = ConfigServeur.Charger(e.Args);
+            if (config is null)
             {
-                var abo = resultatPrincipal.AboMessage;
-                var reponseAbo = Demarrage.Operateur(abo.Text, abo.TitreFenetre);
-                if (reponseAbo == MessageBoxResult.Yes && !string.IsNullOrWhiteSpace(abo.MessageWhatsApp))
-                {
-                    OuvrirEmails.Whatsapp(abo.MessageWhatsApp!);
-                }
-                else if (reponseAbo == MessageBoxResult.No && !string.IsNullOrWhiteSpace(abo.TexteEmail))
-                {
-                    OuvrirEmails.Courriel(abo.TexteEmail!);
-                }
+                // Premier lancement : PC principal (son serveur écrit la configuration) ou
+                // poste qui demande l'accès au cabinet.
+                config = await ObtenirConfigurationAsync(attente);
+                if (config is null) { Shutdown(0); return; }
+            }
+            attente.Etape("Connexion au PC principal…");
+            var (issue, messageConnexion, deplace) = await JoindreServeurAsync(config);
+            if (issue != IssueConnexion.Ok)
+            {
+                attente.Hide();
+                WpfMessageBox.Show(messageConnexion, "DalbeDor — PC principal", WpfMessageBoxButton.OK, WpfMessageBoxImage.Warning);
+                Shutdown(1);
+                return;
+            }
+            if (deplace && config.Source.Length > 0) config.Enregistrer(config.Source);
+            _configServeur = config;
+            _services = Composition.Construire(config);
+
+            IDbContextFactory<DalbeDorDbContext> factory = _services.GetRequiredService<IDbContextFactory<DalbeDorDbContext>>();
+            IDbContextFactory<DalbeDorDbContext> factoryLogin = factory;
+            var ecart = await Task.Run(() => PreparerBase(factory));
+            if (ecart is not null)
+            {
+                attente.Hide();
+                WpfMessageBox.Show(ecart, Nom, WpfMessageBoxButton.OK, WpfMessageBoxImage.Warning);
+                Shutdown(1);
+                return;
+            }
+            if (File.Exists(Chemins.ConfigAdmin))
+                await ReprendreDonneesV14Async(attente, factory);
+
+            var lic = _services!.GetRequiredService<LicenseService>();
+            await Task.Run(lic.Verifier);
+            if (!lic.Valide)
+            {
+                attente.Hide();
+                if (!lic.CodeNecessaire)
+                    WpfMessageBox.Show((lic.MotifRefusReseau ?? "La licence du cabinet n'est pas valide.") + "\n\nDalbeDor va se fermer.",
+                        "DalbeDor — licence", WpfMessageBoxButton.OK, WpfMessageBoxImage.Warning);
+                else if (new LicenseWindow(lic).ShowDialog() == true && lic.Valide)
+                    attente.Show();
+                if (!lic.Valide) { Shutdown(0); return; }
+            }
+            lic.LicenceRevoquee += () => Dispatcher.BeginInvoke(() => LicenceDevenueInvalide(lic));
+            lic.Surveiller();
+
+            var comptes = await Task.Run(() => LoginWindow.Comptes(factoryLogin));
+            attente.Hide();
+            if (!comptes.Any(u => u.Actif)
+                || new LoginWindow(factoryLogin, _services.GetRequiredService<SessionService>(), comptes).ShowDialog() != true)
+            {
+                Shutdown(0);
+                return;
             }
 
-            Pdtd.Executer(0);
-
-            if (resultatPrincipal.Orchestration is not null && !string.IsNullOrWhiteSpace(resultatPrincipal.Orchestration.Message))
-            {
-                Demarrage.Operateur("[serveur] " + resultatPrincipal.Orchestration.Message);
-            }
-
-            // Bascule vers la fenêtre principale.
-            MainWindow = new MainWindow { DataContext = resultatPrincipal.Shell };
-            MainWindow.Show();
-            MainWindow.Activate();
-            _demarrageTermine = true;
+            var window = new MainWindow { DataContext = _services.GetRequiredService<ShellViewModel>() };
+            _window = window;
+            MainWindow = window;
+            window.Show();
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             attente.Close();
-            // Bannière des sauvegardes incomplètes : avertissement, pas blocage.
-            BanniereSauvegarde.Afficher(resultatPrincipal.Shell, options);
+            _demarrageTermine = true;
 
-            // Les instances en double sont fermées et les droits du serveur réappliqués.
-            var moiMeme = System.Diagnostics.Process.GetCurrentProcess().Id;
-            void CoryfierSiDoublon()
+            // Demandes d'accès des postes : le gérant voit chaque nouvelle demande dès son arrivée.
+            var dejaVues = new HashSet<int>();
+            var veilleEnCours = false;
+            var veilleDemandes = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
+            veilleDemandes.Tick += async (_, _) =>
             {
-                var collegues = System.Diagnostics.Process
-                    .GetProcessesByName(Process.NomCourt())
-                    .Where(p => p.Id != moiMeme);
-
-                foreach (var process in collegues)
+                if (veilleEnCours) return;
+                veilleEnCours = true;
+                try
                 {
-                    process.CloseMainWindow();
+                    var enAttente = await Task.Run(() =>
+                    {
+                        using var ctx = factoryLogin.CreateDbContext();
+                        return ctx.DemandesAcces
+                            .Where(d => d.Statut == StatutDemandeAcces.EnAttente && d.CodeVerification != null)
+                            .Select(d => d.Id)
+                            .ToList();
+                    });
+                    veilleDemandes.Interval = TimeSpan.FromSeconds(20);
+                    var nouvelles = enAttente.Where(id => !dejaVues.Contains(id)).ToList();
+                    if (nouvelles.Count == 0) return;
+                    nouvelles.ForEach(id => dejaVues.Add(id));
+                    if (Windows.OfType<DemandesAccesWindow>().Any()) return;
+                    new DemandesAccesWindow(factoryLogin, _services.GetRequiredService<AuditService>()) { Owner = window }.Show();
                 }
-
-                if (collegues.Any())
+                catch
                 {
-                    System.Diagnostics.Trace.WriteLine($"[DalbeDor] {collegues.Count()} doublon(s) fermé(s) — + privilèges windows_dalbedor repris.");
-                    _ = DroitsServeur.ReappliquerAsync();
+                    // Base injoignable : la veille ralentit.
+                    veilleDemandes.Interval = TimeSpan.FromMinutes(2);
                 }
-            }
-            void CoryfierUnique()
-            {
-                if (!System.Diagnostics.Process
-                        .GetProcessesByName(Process.NomCourt())
-                        .Any(p => p.Id != moiMeme))
+                finally
                 {
-                    return;
+                    veilleEnCours = false;
                 }
+            };
+            veilleDemandes.Start();
 
-                Pdtd.Executer(1, true);
-                Environment.Exit(0);
-            }
-            MeteoSite.Instance.DemarrerAvecVerificationMiseAJour(() => Dispatcher.Invoke(() =>
-            {
-                CoryfierSiDoublon();
-                CoryfierUnique();
-            }));
-
-            // Le poste se dit connecté, puis vérification de mise à jour.
-            System.Diagnostics.Trace.WriteLine("[DalbeDor] Poste connecté : " + MoyenPont.Code());
+            // Mise à jour proposée une fois la fenêtre principale affichée.
             _ = VerifierMiseAJourAsync();
+        }
+        catch (Exception ex)
+        {
+            var raison = MessageReseau(ex) ?? $"{ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}";
+            File.WriteAllText(Path.Combine(Chemins.Data, "demarrage.log"), raison);
+            var boutons = MessageReseau(ex) is not null ? WpfMessageBoxButton.OK : WpfMessageBoxButton.YesNo;
+            var reponse = WpfMessageBox.Show($"Le démarrage a échoué.\n\n{raison}", Nom,
+                boutons, WpfMessageBoxImage.Error);
+            if (reponse == WpfMessageBoxResult.No)
+                Clipboard.SetText($"{raison}\n\nDiagnostic : {Path.Combine(Chemins.Data, "demarrage.log")}");
+            Shutdown(1);
+        }
     }
 
     private async System.Threading.Tasks.Task VerifierMiseAJourAsync()
@@ -298,7 +344,7 @@ public partial class App : Application
                 return;
             }
 
-            if (lic.Etat == EtatLicence.Validee || lic.Etat == EtatLicence.EnGraceHorsLigne)
+            if (lic.Etat == EtatLicence.Activee || lic.Etat == EtatLicence.EnGraceHorsLigne)
             {
                 return; // la licence ou la grâce ont repris : pas de porte
             }
@@ -449,7 +495,7 @@ public partial class App : Application
         var session = _services!.GetRequiredService<SessionService>();
         using (var db = _services!.GetRequiredService<IDbContextFactory<DalbeDorDbContext>>().CreateDbContext())
         {
-            var admin = db.Utilisateurs.FirstOrDefault(u => u.Role == DalbeDor.Domain.Enums.RoleUtilisateur.Admin)
+            var admin = db.Utilisateurs.FirstOrDefault(u => u.Role == DalbeDor.Domain.Enums.RoleUtilisateur.Gerant)
                         ?? db.Utilisateurs.First();
             session.Ouvrir(admin);
         }
@@ -633,4 +679,370 @@ public partial class App : Application
         return mot.ToString();
     }
 
+    /// <summary>Base de données provisoire d'un poste assistant, à supprimer à la fermeture.</summary>
+    private void SupprimerBaseALaFermeture(ConfigServeur config, string aSupprimer)
+    {
+        Exit += (_, _) =>
+        {
+            try { config.SupprimerBase(aSupprimer); }
+            catch { }
+        };
+    }
+
+    /// <summary>Connexion au serveur du cabinet, hors du fil de l'interface.</summary>
+    private static Task<(IssueConnexion, string, bool)> JoindreServeurAsync(ConfigServeur config)
+        => Task.Run(() => ConnexionServeur.Joindre(config));
+
+    /// <summary>Génère chaque document PDF ; une ligne « nom|résultat » par document.</summary>
+    private static string TesterPdf(PdfService pdf, int idDevis, int idOrdo, int idPat)
+    {
+        var lignes = new StringBuilder();
+        void Tester(string nom, Func<string> action)
+        {
+            try
+            {
+                lignes.AppendLine(nom + "|" + action());
+            }
+            catch (Exception ex)
+            {
+                lignes.AppendLine(nom + "|ERR:" + ex.Message);
+            }
+        }
+
+        Tester("Devis", () => pdf.GenererDevis(idDevis));
+        Tester("Ordonnance", () => pdf.GenererOrdonnance(idOrdo));
+        Tester("Fiche patient", () => pdf.GenererFichePatient(idPat));
+        Tester("Feuille de soins", () => pdf.GenererFeuilleSoins(idPat));
+        Tester("Certificat", () => pdf.GenererCertificat(idPat, "arret", 3, "Extraction dentaire"));
+        return lignes.ToString();
+    }
+
+    /// <summary>Sorties de stock simultanées sur un même article (25 par tâche), puis décompte concurrent d'un même devis.</summary>
+    private static (int Reussies, int Erreurs, string? PremiereErreur, int Decomptes) TesterStockConcurrent(
+        StockService stock, int idArticle, int idDevis, int taches)
+    {
+        int reussies = 0, erreurs = 0, decomptes = 0;
+        string? premiereErreur = null;
+
+        Parallel.For(0, taches, _ =>
+        {
+            for (var i = 0; i < 25; i++)
+            {
+                try
+                {
+                    if (stock.Mouvement(idArticle, TypeMouvement.Sortie, 1m, null).Effectue)
+                        Interlocked.Increment(ref reussies);
+                }
+                catch (Exception ex)
+                {
+                    Interlocked.Increment(ref erreurs);
+                    Interlocked.CompareExchange(ref premiereErreur, ex.GetType().Name + " : " + (ex.InnerException?.Message ?? ex.Message), null);
+                }
+            }
+        });
+
+        Parallel.For(0, taches, _ =>
+        {
+            try
+            {
+                if (stock.DecompterDevis(idDevis).Effectue)
+                    Interlocked.Increment(ref decomptes);
+            }
+            catch { }
+        });
+
+        return (reussies, erreurs, premiereErreur, decomptes);
+    }
+
+    /// <summary>Sécurité du poste et de l'appairage : compte dédié, chiffrement, licence épinglée, demandes d'accès.</summary>
+    private static void TesterAppairage(StringBuilder sb, ConfigServeur pilote, VerdictLicence v, string licence, DateTime maintenant,
+        IDbContextFactory<DalbeDorDbContext> fabPilote, ClientAppairage clientB, AnnonceCabinet annonce, string dossier)
+    {
+        ConfigServeur configB = null!;
+
+        void Ligne(string s) => sb.AppendLine(s);
+
+        void Tester(string nom, Func<string> action)
+        {
+            try
+            {
+                Ligne($"  {nom,-46} {action()}");
+            }
+            catch (Exception ex)
+            {
+                Ligne($"  {nom,-46} ERR: {ex.GetType().Name} {ex.Message}");
+            }
+        }
+
+        string? CodeGerant(string machine)
+        {
+            using var ctx = fabPilote.CreateDbContext();
+            return ctx.DemandesAcces
+                .Where(d => d.IdPoste == machine && d.Statut == StatutDemandeAcces.EnAttente)
+                .OrderByDescending(d => d.Id)
+                .Select(d => d.CodeVerification)
+                .FirstOrDefault();
+        }
+
+        DemandesAccesWindow OuvrirSurDemande(string machine)
+        {
+            var fenetre = new DemandesAccesWindow(fabPilote, null) { Left = -4000, Top = -4000, ShowInTaskbar = false };
+            fenetre.Show();
+            fenetre.Dispatcher.Invoke(() => { }, DispatcherPriority.Loaded);
+            var liste = (ListBox)fenetre.FindName("LstDemandes");
+            liste.SelectedItem = liste.Items.Cast<DemandeAcces>().First(d => d.IdPoste == machine);
+            fenetre.Dispatcher.Invoke(() => { }, DispatcherPriority.Loaded);
+            return fenetre;
+        }
+
+        Tester("Compte dédié au poste", () =>
+            Verdict(pilote.Utilisateur.StartsWith("poste_"), "ECHEC") + " (" + pilote.Utilisateur + ")");
+
+        Tester("Mot de passe protégé dans la configuration", () =>
+        {
+            using var json = JsonDocument.Parse(File.ReadAllText(Chemins.ConfigPoste));
+            return Verdict(!(json.RootElement.TryGetProperty("MotDePasse", out var mdp) && mdp.ValueKind == JsonValueKind.String)
+                && pilote.MotDePasseProtege != null, "ECHEC");
+        });
+
+        Tester("Empreinte TLS du serveur épinglée", () =>
+            Verdict(!string.IsNullOrEmpty(pilote.EmpreinteTls), "ECHEC"));
+
+        Tester("Connexion chiffrée (SSL)", () =>
+            Verdict(Scalaire(pilote, "SELECT ssl FROM pg_stat_ssl WHERE pid = pg_backend_pid()") is true, "ECHEC"));
+
+        Tester("Licence d'essai liée au PC principal", () =>
+            Verdict(v.Valide && v.Mode == "essai" && v.Pilote == EmpreinteMateriel.MachineId, "ECHEC")
+            + $" ({v.Etat}, {v.JoursRestants} j, {v.PostesAutorises} postes)");
+
+        Tester("Licence falsifiée refusée", () =>
+        {
+            var falsifiee = licence.Split('\n')
+                .Select(l => l.StartsWith("debut=") ? "debut=" + maintenant.AddYears(1).Ticks : l);
+            var verdict = Licence.Verifier(string.Join("\n", falsifiee), maintenant, null, null);
+            return Verdict(!verdict.Valide, "ECHEC") + " — " + verdict.Motif;
+        });
+
+        Tester("Licence signée non modifiable", () =>
+            Verdict(Refusee(pilote, "UPDATE \"Cabinet\" SET \"LicenceSignee\" = 'x'"), "ECHEC"));
+
+        Tester("Découverte du cabinet sur le réseau", () =>
+        {
+            var reponses = Decouverte.Chercher(TimeSpan.FromSeconds(2), null, new[] { IPAddress.Loopback });
+            return Verdict(reponses.Count == 1 && reponses[0].Cabinet == pilote.CabinetId, "ECHEC")
+                + $" ({reponses.Count} réponse(s))";
+        });
+
+        Tester("Demande d'accès du poste B", () =>
+        {
+            var reponse = clientB.Demander("Poste B", 2);
+            var code = CodeGerant("DF-TESTB-2222-AAAA");
+            var ok = reponse.Etat == "attente" && clientB.CodeVerification?.Length == 6 && code == clientB.CodeVerification;
+            return Verdict(ok, "ECHEC") + $" (poste {clientB.CodeVerification}, gérant {code})";
+        });
+
+        Tester("Cabinet usurpé : codes différents", () =>
+        {
+            using var ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+            var usurpee = annonce with { Cle = Appairage.ClePublique(ecdh) };
+            usurpee.Ip = annonce.Ip;
+            var victime = new ClientAppairage("DF-TESTF-2222-AAAA", Path.Combine(dossier, "victime.key")) { Cabinet = usurpee };
+            var reponse = victime.Demander("Victime", 2);
+            var code = CodeGerant("DF-TESTF-2222-AAAA");
+            return Verdict(reponse.Etat == "attente" && code != null && victime.CodeVerification != code, "ECHEC")
+                + $" (poste {victime.CodeVerification}, gérant {code})";
+        });
+
+        Tester("Demande remplacée par un intrus refusée", () =>
+        {
+            new ClientAppairage("DF-TESTR-2222-AAAA", Path.Combine(dossier, "reel.key")) { Cabinet = annonce }.Demander("Poste réel", 2);
+            var fenetre = OuvrirSurDemande("DF-TESTR-2222-AAAA");
+            var intrus = new ClientAppairage("DF-TESTR-2222-AAAA", Path.Combine(dossier, "intrus-r.key")) { Cabinet = annonce };
+            intrus.Demander("Poste réel", 0);
+            ((TextBox)fenetre.FindName("TxtIdentifiant")).Text = "Intrus " + DateTime.Now.Ticks % 10000;
+            ((TextBox)fenetre.FindName("TxtPin")).Text = "8642";
+            var (accorde, message) = fenetre.AccorderAcces();
+            fenetre.Close();
+            var intrusAccepte = intrus.Etat().Etat == "accordee";
+            return Verdict(!accorde && !intrusAccepte, "ECHEC") + " — " + message.Split('\n')[0];
+        });
+
+        Tester("Clé inconnue : demande ignorée", () =>
+            Verdict(new ClientAppairage("DF-TESTB-2222-AAAA", Path.Combine(dossier, "intrus.key")) { Cabinet = annonce }.Etat().Etat == "inconnue", "ECHEC"));
+
+        Tester("Accès accordé par le gérant", () =>
+        {
+            var fenetre = OuvrirSurDemande("DF-TESTB-2222-AAAA");
+            var codeAffiche = ((TextBlock)fenetre.FindName("TxtCodeVerification")).Text.Replace(" ", "");
+            ((TextBox)fenetre.FindName("TxtIdentifiant")).Text = "Poste B";
+            ((TextBox)fenetre.FindName("TxtPin")).Text = "5719";
+            var (accorde, message) = fenetre.AccorderAcces();
+            fenetre.Close();
+            return Verdict(accorde && codeAffiche == clientB.CodeVerification, "ECHEC")
+                + " (code affiché au gérant : " + codeAffiche + ") " + message.Split('\n')[0];
+        });
+
+        Tester("État stable entre deux lectures", () =>
+        {
+            var premiere = clientB.Etat();
+            var seconde = clientB.Etat();
+            return Verdict(premiere.Etat == "accordee" && premiere.Chiffre == seconde.Chiffre, "ECHEC");
+        });
+
+        Tester("Accusé de réception sans preuve refusé", () =>
+        {
+            var reponse = clientB.Envoyer(new RequeteServeur
+            {
+                Type = "recu",
+                MachineId = "DF-TESTB-2222-AAAA",
+                ClePoste = clientB.ClePublique,
+                Horodatage = DateTime.UtcNow.Ticks,
+                Preuve = Convert.ToBase64String(new byte[32])
+            });
+            using var ctx = fabPilote.CreateDbContext();
+            var statut = ctx.DemandesAcces
+                .Where(x => x.IdPoste == "DF-TESTB-2222-AAAA")
+                .OrderByDescending(x => x.Id)
+                .Select(x => x.Statut)
+                .First();
+            return Verdict(reponse.Etat == "erreur" && statut == StatutDemandeAcces.Refusee, "ECHEC") + " (" + reponse.Motif + ")";
+        });
+
+        Tester("Réception de l'accès par le poste B", () =>
+        {
+            var reponse = clientB.Etat();
+            var (config, identifiant, pin) = clientB.Recevoir(reponse);
+            configB = config;
+            var intrus = new ClientAppairage("DF-TESTB-2222-AAAA", Path.Combine(dossier, "intrus.key")) { Cabinet = annonce };
+            var intrusRecoit = true;
+            try
+            {
+                intrus.Recevoir(reponse);
+            }
+            catch
+            {
+                intrusRecoit = false;
+            }
+            var confirmation = clientB.Confirmer();
+            var resultat = Verdict(reponse.Etat == "accordee" && identifiant == "Poste B" && pin == "5719" && !intrusRecoit
+                && confirmation.Etat == "ok" && !string.IsNullOrEmpty(config.ClePilote), "ECHEC");
+            return resultat + $" (compte {config.Utilisateur}, clé du PC principal épinglée : {(!string.IsNullOrEmpty(config.ClePilote) ? "oui" : "NON")})";
+        });
+
+        Tester("Secrets effacés après confirmation", () =>
+        {
+            using var ctx = fabPilote.CreateDbContext();
+            var demande = ctx.DemandesAcces
+                .Where(x => x.IdPoste == "DF-TESTB-2222-AAAA")
+                .OrderByDescending(x => x.Id)
+                .First();
+            return Verdict(demande.Statut == StatutDemandeAcces.Confirmee && demande.PinProvisoire == null && demande.AccesChiffre == null, "ECHEC");
+        });
+
+        Tester("Demandes répétées bloquées", () =>
+        {
+            var insistant = new ClientAppairage("DF-TESTI-3333-AAAA", Path.Combine(dossier, "insistant.key")) { Cabinet = annonce };
+            ReponseServeur? reponse = null;
+            var engages = 0;
+            for (var i = 0; i < 7; i++)
+            {
+                reponse = insistant.Envoyer(new RequeteServeur
+                {
+                    Type = "appairer",
+                    MachineId = insistant.MachineId,
+                    NomPc = "Insistant",
+                    Demandeur = "Insistant",
+                    Role = 0,
+                    ClePoste = insistant.ClePublique,
+                    Engagement = Appairage.Engagement(insistant.ClePublique, Appairage.NouvelAlea())
+                });
+                if (reponse.Etat == "engage") engages++;
+            }
+            var bloque = engages == 5 && reponse?.Etat == "erreur" && (reponse.Motif ?? "").Contains("répétées");
+            return Verdict(bloque, "ECHEC") + $" ({engages} engagement(s) acceptés sur 7)";
+        });
+
+        Tester("Licence d'une autre clé refusée", () =>
+        {
+            using var cle = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var forgee = Licence.Composer("essai", null, pilote.PiloteId ?? "DF-X", pilote.CabinetId ?? "x", "127.0.0.1",
+                DateTime.UtcNow.Ticks, DateTime.UtcNow.Ticks, cle);
+            var sansEpinglage = Licence.Verifier(forgee, DateTime.UtcNow, null, null);
+            var epinglee = Licence.Verifier(forgee, DateTime.UtcNow, pilote.ClePilote, pilote.PiloteId);
+            return Verdict(sansEpinglage.Valide && !epinglee.Valide, "ECHEC") + " — " + epinglee.Motif;
+        });
+
+        Tester("Poste B : connexion chiffrée (SSL)", () =>
+            Verdict(Scalaire(configB, "SELECT ssl FROM pg_stat_ssl WHERE pid = pg_backend_pid()") is true, "ECHEC"));
+
+        Tester("Poste B : lecture des patients", () =>
+            Verdict(Convert.ToInt64(Scalaire(configB, "SELECT count(*) FROM \"Patients\"")) > 0, "ECHEC"));
+
+        Tester("Poste B : licence non modifiable", () =>
+            Verdict(Refusee(configB, "UPDATE \"Cabinet\" SET \"LicenceSignee\" = NULL"), "ECHEC"));
+
+        Tester("Poste B : ajout de poste refusé", () =>
+            Verdict(Refusee(configB, "INSERT INTO \"Postes\" (\"MachineId\",\"NomPc\",\"Compte\",\"PremierTicks\",\"DernierContactTicks\",\"Retire\") VALUES ('DF-X','x','x',0,0,false)"), "ECHEC"));
+
+        Tester("Poste B : premier contact non modifiable", () =>
+            Verdict(Refusee(configB, "UPDATE \"Postes\" SET \"PremierTicks\" = 0"), "ECHEC"));
+
+        Tester("Poste B : dernier contact non modifiable", () =>
+            Verdict(Refusee(configB, "UPDATE \"Postes\" SET \"DernierContactTicks\" = 0"), "ECHEC"));
+
+        Tester("Poste B : présence signalée", () =>
+        {
+            using var source = configB.CreerSource(null);
+            using var connexion = source.OpenConnection();
+            using var commande = connexion.CreateCommand();
+            commande.CommandText = "SELECT present, rang FROM dalbedor_presence()";
+            using var lecteur = commande.ExecuteReader();
+            lecteur.Read();
+            return Verdict(lecteur.GetBoolean(0) && lecteur.GetInt32(1) >= 0, "ECHEC") + $" (rang {lecteur.GetInt32(1)})";
+        });
+
+        Tester("Poste B : historique des migrations protégé", () =>
+            Verdict(Refusee(configB, "DELETE FROM \"__EFMigrationsHistory\""), "ECHEC"));
+    }
+
+    /// <summary>Nom du cabinet enregistré dans les paramètres, sinon celui du logiciel.</summary>
+    private string NomCabinet => Services?.GetService<ParametresService>()?.Courant.NomCabinet is { Length: > 0 } nom ? nom : "DalbeDor";
+
+    /// <summary>Fin du programme avec ce code de sortie (contrôleur d'automatisation).</summary>
+    private void CodeFin(int code) => Shutdown(code);
+
+    /// <summary>Ramène au premier plan la fenêtre de l'instance déjà ouverte.</summary>
+    private static void ActiverInstanceExistante()
+    {
+        var moi = System.Diagnostics.Process.GetCurrentProcess();
+        foreach (var autre in System.Diagnostics.Process.GetProcessesByName(moi.ProcessName).Where(p => p.Id != moi.Id))
+            if (autre.MainWindowHandle != IntPtr.Zero)
+            {
+                ShowWindow(autre.MainWindowHandle, 9); // SW_RESTORE
+                SetForegroundWindow(autre.MainWindowHandle);
+            }
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr fenetre);
+    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr fenetre, int commande);
+
+    /// <summary>Contrôleur d'automatisation : une base jetable (df_test_…) sur le serveur local, créée avec la
+    /// configuration d'administration du PC principal et supprimée à la fermeture ; null sans cette configuration.</summary>
+    private IDbContextFactory<DalbeDorDbContext>? PreparerBaseJetable()
+    {
+        var admin = ConfigServeur.Charger(new[] { "--config", Chemins.ConfigAdmin });
+        if (admin is null) return null;
+        _baseJetable = admin.CreerBaseJetable("controle");
+        SupprimerBaseALaFermeture(admin, _baseJetable);
+        admin.Base = _baseJetable;
+        _configServeur = admin;
+        _services = Composition.Construire(admin);
+        return _services.GetRequiredService<IDbContextFactory<DalbeDorDbContext>>();
+    }
+
+    public string Nom => NomCabinet;
+
+    public bool _arretEnCours;
+
+    public App() { }
 }

@@ -6,6 +6,7 @@ using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using DalbeDor.App.Services;
 using DalbeDor.Data;
+using DalbeDor.Domain;
 using DalbeDor.Domain.Entities;
 using DalbeDor.Domain.Enums;
 
@@ -69,7 +70,7 @@ public partial class DemandesAccesWindow : Window
             {
                 using var db = _factory.CreateDbContext();
                 return db.DemandesAcces
-                         .Where(d => d.Statut == StatutDemande.EnAttente)
+                         .Where(d => d.Statut == StatutDemandeAcces.EnAttente)
                          .OrderBy(d => d.DateDemande)
                          .ToList();
             });
@@ -184,7 +185,7 @@ public partial class DemandesAccesWindow : Window
         {
             using var db = _factory.CreateDbContext();
             liste = db.DemandesAcces
-                      .Where(d => d.Statut == StatutDemande.EnAttente)
+                      .Where(d => d.Statut == StatutDemandeAcces.EnAttente)
                       .OrderBy(d => d.DateDemande)
                       .ToList();
         }
@@ -352,14 +353,16 @@ public partial class DemandesAccesWindow : Window
                     .Where(d => d.Id == affichee.Id && d.Statut == affichee.Statut
                              && d.ClePoste == affichee.ClePoste
                              && d.CodeVerification == affichee.CodeVerification)
-                    .ExecuteUpdate(u => u.SetProperty(d => d.Statut, StatutDemande.Acceptee));
+                    .ExecuteUpdate(u => u.SetProperty(d => d.Statut, StatutDemandeAcces.Acceptee)
+                        .SetProperty(d => d.Identifiant, identifiant).SetProperty(d => d.PinProvisoire, pin));
                 if (majDemande != 1) return false;
 
                 dbEssai.Utilisateurs.Add(new Utilisateur
                 {
                     Nom = identifiant,
-                    PinHash = AuthService.Hasher(pin),
+                    CodePinHash = Securite.HashPin(pin),
                     Role = role,
+                    Permissions = Securite.PermissionsParDefaut(role),
                     Actif = true,
                     DateCreation = DateTime.Now
                 });
@@ -379,5 +382,50 @@ public partial class DemandesAccesWindow : Window
                         + "ses identifiants dans quelques secondes.");
         }
         catch (Exception ex) { return (false, "⚠ " + ex.Message); }
+    }
+
+    /// <summary>
+    /// Rouvre un compte existant pour le poste : la demande passe à « acceptée » avec
+    /// l'identifiant choisi, sans nouveau compte ni nouveau PIN.
+    /// </summary>
+    private (bool ok, string message) AccorderAuCompteExistant()
+    {
+        if (CboExistant.SelectedItem is not Utilisateur compte) return (false, "⚠ Choisissez le compte à rouvrir.");
+        var affichee = _courante!;
+        try
+        {
+            using var db = _factory.CreateDbContext();
+            var maj = db.DemandesAcces
+                .Where(d => d.Id == affichee.Id && d.Statut == affichee.Statut
+                         && d.ClePoste == affichee.ClePoste
+                         && d.CodeVerification == affichee.CodeVerification)
+                .ExecuteUpdate(u => u.SetProperty(d => d.Statut, StatutDemandeAcces.Acceptee)
+                    .SetProperty(d => d.Identifiant, compte.Nom));
+            if (maj != 1)
+            {
+                Charger(false);
+                return (false, "⚠ Cette demande a changé entre-temps (nouvelle demande du poste, nouveau code). Vérifiez le code affiché à nouveau avant d'accorder.");
+            }
+            _audit?.Log("Accès accordé", $"{compte.Nom} (compte existant) — poste {affichee.NomPoste}");
+            return (true, $"Accès accordé à {compte.Nom}.\n\nLe poste « {affichee.NomPoste} » se connectera avec le code PIN habituel de ce compte.");
+        }
+        catch (Exception ex) { return (false, "⚠ " + ex.Message); }
+    }
+
+    private void Refuser_Click(object sender, RoutedEventArgs e)
+    {
+        if (_courante is null) return;
+        var refusee = _courante;
+        try
+        {
+            using var db = _factory.CreateDbContext();
+            db.DemandesAcces
+                .Where(d => d.Id == refusee.Id && d.Statut == StatutDemandeAcces.EnAttente)
+                .ExecuteUpdate(u => u.SetProperty(d => d.Statut, StatutDemandeAcces.Refusee)
+                    .SetProperty(d => d.Motif, "Refusée par le gérant."));
+            _audit?.Log("Accès refusé", $"{refusee.NomDemandeur} — poste {refusee.NomPoste}");
+        }
+        catch (Exception ex) { TxtMessage.Text = "⚠ " + ex.Message; return; }
+        Charger();
     }
 }

@@ -23,7 +23,7 @@ public partial class DemandesSuppressionWindow : Window
     private void Charger()
     {
         using var db = _factory.CreateDbContext();
-        var demandes = db.DemandesSuppression.Where(d => d.Statut == Domain.Enums.StatutWorkflow.EnCours)
+        var demandes = db.DemandesSuppression.Where(d => d.Statut == Domain.Enums.StatutDemandeSuppression.EnAttente)
             .OrderBy(d => d.DateDemande).ToList();
 
         var lignes = demandes.Select(d => new Ligne(

@@ -25,11 +25,11 @@ public partial class LicenseWindow : Window
         _lic = lic;
         TxtMachine.Text = lic.PiloteDuCabinet ?? lic.MachineId;
         TxtPilote.Text = lic.NomPilote == null ? "" :
-            $"PC principal : « {lic.NomPilote} »" + (lic.Mode == ModeLicence.Cabinet || lic.PiloteDuCabinet == lic.MachineId ? " (ce PC)." : ".");
+            $"PC principal : « {lic.NomPilote} »" + (lic.Mode == ModeLicence.PcPrincipal || lic.PiloteDuCabinet == lic.MachineId ? " (ce PC)." : ".");
 
         switch (lic.Etat)
         {
-            case EtatLicence.Active:
+            case EtatLicence.Activee:
                 var postes = lic.PostesAutorises == 0 ? "postes illimités" : $"{lic.PostesAutorises} poste(s)";
                 TxtEtat.Text = $"✓ Licence active — {postes}" +
                                (lic.Expiration.HasValue ? $", jusqu'au {lic.Expiration.Value.ToLocalTime():dd/MM/yyyy}." : ", sans limite de durée.") +
@@ -123,7 +123,7 @@ public partial class LicenseWindow : Window
         {
             var resp = await SiteService.DemanderActivationAsync(
                 _lic.PiloteDuCabinet ?? _lic.MachineId,   // une demande par cabinet, même depuis un poste client
-                contact: null,
+                cabinetId: null,
                 cabinet: cabinet,
                 telephone: telephone,
                 email: null,

@@ -25,6 +25,10 @@ public static class Chemins
     public static string Sauvegardes => System.IO.Path.Combine(Racine, "Sauvegardes");
     public static string Journal => System.IO.Path.Combine(Racine, "serveur.log");
     public static string Pret => System.IO.Path.Combine(Racine, "serveur.pret");
+    /// <summary>Nom du verrou qui garde l'application en une seule instance par session.</summary>
+    public static string InstanceApp => "Local\\DalbeDor.App";
+    /// <summary>Dossier local de l'application (journaux du poste).</summary>
+    public static string Data => Directory.CreateDirectory(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalbeDor")).FullName;
 }
 
 /// <summary>

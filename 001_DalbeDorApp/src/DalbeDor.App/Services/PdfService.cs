@@ -1,3 +1,4 @@
+using System.IO;
 using DalbeDor.Data;
 using DalbeDor.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -557,7 +558,7 @@ public class PdfService
     private static string EtatLabel(Domain.Enums.EtatDentaire e) => e switch
     {
         Domain.Enums.EtatDentaire.Carie => "Carie",
-        Domain.Enums.EtatDentaire.Plombage => "Plombage",
+        Domain.Enums.EtatDentaire.Soin => "Plombage",
         Domain.Enums.EtatDentaire.Couronne => "Couronne",
         Domain.Enums.EtatDentaire.Absente => "Absente",
         Domain.Enums.EtatDentaire.Implant => "Implant",

@@ -19,7 +19,7 @@ public class SuppressionService
     /// <summary>Peut-il lancer une suppression ?</summary>
     public bool PeutDemander => _session.Peut("suppression");
     /// <summary>Est-il le gérant (les suppressions partent chez lui sinon) ?</summary>
-    public bool EstApprobateur => _session.Utilisateur?.Role == RoleUtilisateur.Administrateur;
+    public bool EstApprobateur => _session.Utilisateur?.Role == RoleUtilisateur.Gerant;
 
     public int EnAttente()
     {

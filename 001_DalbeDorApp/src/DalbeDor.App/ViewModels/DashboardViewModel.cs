@@ -57,7 +57,7 @@ public partial class DashboardViewModel : ObservableObject
 
         RdvDuJour = c.RendezVous.Count(r => r.Debut >= today && r.Debut < demain);
 
-        var devisEnAttente = c.Devis.Include(d => d.Lignes).Where(d => d.Statut == StatutDevis.Envoye).ToList();
+        var devisEnAttente = c.Devis.Include(d => d.Lignes).Where(d => d.Statut == StatutDevis.EnAttente).ToList();
         DevisEnAttenteCount = devisEnAttente.Count;
         DevisEnAttenteMontant = Format(devisEnAttente.Sum(d => d.Total));
 
@@ -112,7 +112,7 @@ public partial class DashboardViewModel : ObservableObject
 
         // Travaux de labo non rentrés (statut 0 = EnCours)
         var labosRetard = db.TravauxLabo.Include(t => t.Patient)
-            .Where(t => t.Statut == StatutTravailLabo.EnCours && t.DateRetourPrevue < today)
+            .Where(t => t.Statut == StatutLabo.Envoye && t.DateRetourPrevue < today)
             .OrderBy(t => t.DateRetourPrevue).ToList();
         foreach (var t in labosRetard)
             Alertes.Add(new Alerte("🔬", $"Labo en retard — {t.Patient?.NomComplet}",

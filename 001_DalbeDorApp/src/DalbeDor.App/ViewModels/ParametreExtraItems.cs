@@ -35,4 +35,12 @@ namespace DalbeDor.App.ViewModels
         public string StatutLabel { get; set; } = "";
         public string ActionLabel { get; set; } = "";
     }
+
+    public class JournalItem
+    {
+        public string Date { get; set; } = "";
+        public string Utilisateur { get; set; } = "";
+        public string Action { get; set; } = "";
+        public string Details { get; set; } = "";
+    }
 }

@@ -4,9 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DalbeDor.App.Services;
 using Microsoft.EntityFrameworkCore;
-using DomConsent = DalbeDor.Domain.Models.Consentement;
-using DomOdt = DalbeDor.Domain.Models.OrdonnanceTheriaque;
-using DomPat = DalbeDor.Domain.Models.Patient;
 using Link = System.Windows.Documents.Hyperlink;
 
 namespace DalbeDor.App.ViewModels;

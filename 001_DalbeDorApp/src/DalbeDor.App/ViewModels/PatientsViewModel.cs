@@ -231,7 +231,8 @@ public partial class PatientsViewModel : ObservableObject
         var e = etats.TryGetValue(n, out var v) ? v : EtatDentaire.Saine;
         var (ox, oy, oa) = Services.AnatomieDentaire.PositionOcclusale(n);
         double occ = Services.AnatomieDentaire.TailleOcclusale(n);
-        var (w, h) = Services.AnatomieDentaire.Taille(n);
+        var taille = Services.AnatomieDentaire.Taille(n);
+        var (w, h) = (taille.Width, taille.Height);
         double k = Services.AnatomieDentaire.Reduction(n);
         return new ToothCell
         {
@@ -423,21 +424,4 @@ public partial class PatientsViewModel : ObservableObject
         StatutRendezVous.Annule => "Annulé",
         _ => "Planifié"
     };
-}
-
-public class ParoItem
-{
-    public int Id { get; set; }
-    public string Date { get; set; } = "";
-    public string Dent { get; set; } = "";
-    public string Sites { get; set; } = "";      // "3-2-3 / 4-3-2"
-    public int ProfMax { get; set; }
-    public string Saignement { get; set; } = "";
-}
-
-public class HistoItem
-{
-    public string Date { get; set; } = "";
-    public string Motif { get; set; } = "";
-    public string Statut { get; set; } = "";
 }

@@ -95,11 +95,13 @@ public partial class ShellViewModel : ObservableObject
             case "agenda" when VoitAgenda: ShowAgenda(); break;
             case "patients" when VoitPatients: ShowPatients(); break;
             case "devis" when VoitDevis: ShowDevis(); break;
+            case "ordonnances" when VoitOrdonnances: ShowOrdonnances(); break;
             case "stock" when VoitStock: ShowStock(); break;
             case "caisse" when VoitCaisse: ShowCaisse(); break;
             case "statistiques" when VoitStatistiques: ShowStats(); break;
             case "labo" when VoitLabo: ShowLabo(); break;
             case "demandes" when VoitDemandes: ShowDemandes(); break;
+            case "parametres" when VoitParametres: ShowParametres(); break;
         }
     }
 

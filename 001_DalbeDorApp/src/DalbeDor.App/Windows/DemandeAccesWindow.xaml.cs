@@ -125,9 +125,9 @@ public partial class DemandeAccesWindow : Window
         }
         var role = CboRole.SelectedIndex switch
         {
-            1 => DalbeDor.Domain.Enums.RoleUtilisateur.Assistant,
-            2 => DalbeDor.Domain.Enums.RoleUtilisateur.Administrateur,
-            _ => DalbeDor.Domain.Enums.RoleUtilisateur.Dentiste
+            1 => DalbeDor.Domain.Enums.RoleUtilisateur.Assistante,
+            2 => DalbeDor.Domain.Enums.RoleUtilisateur.Gerant,
+            _ => DalbeDor.Domain.Enums.RoleUtilisateur.Praticien
         };
 
         BtnEnvoyer.IsEnabled = false;

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Windows;
@@ -62,7 +63,7 @@ public partial class SupportWindow : Window
             ("erreurs.log",      Path.Combine(appData, "erreurs.log")),
             ("installation.log", Path.Combine(Chemins.Racine, "installation.log")),
             ("serveur.log",      Chemins.Journal),
-            ("demarrage.txt",    Path.Combine(Path.GetTempPath(), "dalbedor_demarrage.txt"))
+            ("demarrage.txt",    Path.Combine(Chemins.Data, "demarrage.log"))
         })
         {
             var texte = Fin(chemin, 250_000);

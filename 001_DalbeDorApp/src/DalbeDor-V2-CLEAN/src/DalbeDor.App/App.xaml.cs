@@ -85,7 +85,7 @@ public partial class App : Application
 
         attente?.Etape("Reprise de vos données…");
         var progres = new Progress<string>(t => { try { attente?.Etape(t); } catch { } });
-        var rapport = await Task.Run(() => ConversionV14.Convertir(source, progres));
+        var rapport = await Task.Run(() => ConversionV14.Convertir(source, factory, progres));
 
         try { attente?.Hide(); } catch { }
 
@@ -101,7 +101,7 @@ public partial class App : Application
             {
                 try { attente?.Show(); } catch { }
                 var sauvegarde = rapport.SauvegardeSaine;
-                rapport = await Task.Run(() => ConversionV14.ConvertirCoquille(sauvegarde));
+                rapport = await Task.Run(() => ConversionV14.ConvertirCoquille(sauvegarde, factory, source));
                 try { attente?.Hide(); } catch { }
             }
         }

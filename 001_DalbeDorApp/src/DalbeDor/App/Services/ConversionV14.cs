@@ -2,6 +2,7 @@ using System.Data.Common;
 using System.IO;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using DalbeDor.Data;
 using DalbeDor.Domain.Entities;
 
@@ -232,6 +233,13 @@ WHERE c.contype = 'p' AND cl.relname = '" + tab + @"' AND array_length(c.conkey,
             try { Directory.Delete(travail, recursive: true); } catch { }
         }
     }
+
+    /// <summary>
+    /// Reprise depuis la sauvegarde automatique saine quand l'ancienne base est endommagée : la
+    /// sauvegarde est lue à sa place, et c'est l'ancienne base abîmée qui est archivée.
+    /// </summary>
+    public static RapportConversion ConvertirCoquille(string sauvegarde, IDbContextFactory<DalbeDorDbContext> cible, string baseEndommagee)
+        => Convertir(sauvegarde, cible, null, baseEndommagee);
 
     /// <summary>Dernière sauvegarde automatique saine de l'ancienne installation, si elle existe.</summary>
     public static string? SauvegardeSaine(string source)

@@ -131,7 +131,7 @@ public partial class ParametresViewModel : ObservableObject
     [ObservableProperty] private System.Collections.ObjectModel.ObservableCollection<DalbeDor.Domain.Entities.Utilisateur> utilisateurs = new();
     [ObservableProperty] private System.Collections.ObjectModel.ObservableCollection<PermItem> permissions = new();
     [ObservableProperty] private string nouvelUserNom = "";
-    [ObservableProperty] private DalbeDor.Domain.Enums.RoleUtilisateur nouvelUserRole = DalbeDor.Domain.Enums.RoleUtilisateur.Assistant;
+    [ObservableProperty] private DalbeDor.Domain.Enums.RoleUtilisateur nouvelUserRole = DalbeDor.Domain.Enums.RoleUtilisateur.Assistante;
     [ObservableProperty] private string nouvelUserPin = "";
     [ObservableProperty] private string messageUsers = "";
 
@@ -313,6 +313,25 @@ public partial class ParametresViewModel : ObservableObject
 
     [RelayCommand]
     private void ReintegrerPoste(PosteItem? item) => ChangerPoste(item, retirer: false);
+
+    /// <summary>Retire un poste (sa place de licence se libère) ou le réintègre.</summary>
+    private void ChangerPoste(PosteItem? item, bool retirer)
+    {
+        if (item is null || !PeutGererUtilisateurs) return;
+        if (retirer && !item.PeutRetirer) { MessagePostes = "⚠ Ce poste ne peut pas être retiré."; return; }
+        try
+        {
+            using var db = _factory.CreateDbContext();
+            var poste = db.Postes.Find(item.Id);
+            if (poste is null) { MessagePostes = "⚠ Poste introuvable."; return; }
+            poste.Retire = retirer;
+            db.SaveChanges();
+            _audit.Log(retirer ? "Poste retiré" : "Poste réintégré", poste.NomPc);
+            MessagePostes = retirer ? $"✓ Poste « {poste.NomPc} » retiré." : $"✓ Poste « {poste.NomPc} » réintégré.";
+        }
+        catch (Exception ex) { MessagePostes = "⚠ " + ex.Message; }
+        ChargerPostes();
+    }
 
     // ---------------- Kits de matériel par acte ----------------
 

@@ -54,6 +54,7 @@ public partial class MainWindow : Window
     public void AfficherLogo()
     {
         var image = App.Services?.GetService<LogoService>()?.Image;
+        SousTitreCabinet.Text = App.Services?.GetService<ParametresService>()?.Courant.NomCabinet ?? "";
 
         if (image is null)
         {
