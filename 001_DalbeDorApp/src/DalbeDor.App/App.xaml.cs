@@ -95,6 +95,8 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Adresse du site de l'éditeur : réglable par la variable DALBEDOR_SITE (site local de démonstration).
+        SiteService.Adresse = Environment.GetEnvironmentVariable("DALBEDOR_SITE") ?? SiteService.Adresse;
 
         // Une erreur non interceptée ne doit jamais tuer l'appli en silence :
         // hors démarrage (fermeture, action d'un bouton), l'utilisateur poursuit
