@@ -254,7 +254,10 @@ public class PdfService
                 ?? throw new InvalidOperationException("Patient introuvable.");
         var rdvs = ctx.RendezVous.Where(r => r.PatientId == patientId)
             .OrderByDescending(r => r.Debut).Take(15).ToList();
-        var dents = ctx.EtatsDent.Where(e => e.PatientId == patientId).OrderBy(e => e.Numero).ToList();
+        var nbRdv = ctx.RendezVous.Count(r => r.PatientId == patientId);
+        // La ligne la plus récente d'une dent fait foi (comme l'odontogramme de la fiche).
+        var dents = ctx.EtatsDent.Where(e => e.PatientId == patientId).ToList()
+            .GroupBy(e => e.Numero).Select(g => g.OrderByDescending(e => e.Id).First()).OrderBy(e => e.Numero).ToList();
         var nbDevis = ctx.Devis.Count(x => x.PatientId == patientId);
 
         string chemin = Path.Combine(Dossier("Patients"), $"Fiche-{patientId:0000}.pdf");
@@ -272,7 +275,7 @@ public class PdfService
                         col.Item().Text("Téléphone : " + p.Telephone).FontColor("#627D98");
                     if (p.DateNaissance.HasValue)
                         col.Item().Text($"Naissance : {p.DateNaissance:dd/MM/yyyy}").FontColor("#627D98");
-                    col.Item().Text($"{rdvs.Count} rendez-vous · {nbDevis} devis").FontColor("#627D98");
+                    col.Item().Text($"{nbRdv} rendez-vous · {nbDevis} devis").FontColor("#627D98");
                     if (!string.IsNullOrWhiteSpace(p.Notes))
                         col.Item().PaddingTop(6).Text("Notes : " + p.Notes);
 

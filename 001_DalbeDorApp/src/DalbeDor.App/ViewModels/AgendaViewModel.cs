@@ -136,7 +136,7 @@ public partial class AgendaViewModel : ObservableObject
         if (NouveauPatient is null || NouveauPraticien is null)
         { Message = "⚠ Choisissez un patient et un praticien."; return; }
 
-        if (!TimeSpan.TryParse(NouvelleHeure, out var heure))
+        if (!TimeSpan.TryParse(NouvelleHeure, out var heure) || heure < TimeSpan.Zero || heure >= TimeSpan.FromDays(1))
         { Message = "⚠ Heure invalide (format HH:mm)."; return; }
 
         var debut = DateSelectionnee.Date + heure;
