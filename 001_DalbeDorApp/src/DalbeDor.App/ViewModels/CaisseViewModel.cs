@@ -138,22 +138,7 @@ public partial class CaisseViewModel(IDbContextFactory<DalbeDorDbContext> factor
 
         try
         {
-            var m0 = new DateTime(DateSelectionnee.Year, DateSelectionnee.Month, 1);
-            var m1 = m0.AddMonths(1);
-            using var db = factory.CreateDbContext();
-            var mois = db.Paiements.Include(p => p.Patient)
-                .Where(p => p.Date >= m0 && p.Date < m1)
-                .OrderBy(p => p.Date)
-                .ToList();
-            var csv = new StringBuilder();
-            csv.AppendLine("Date;Heure;Patient;Reference;Montant (DA);Moyen");
-            foreach (var p in mois)
-            {
-                var reference = p.DevisId is not null ? $"Devis D-{p.DevisId:0000}" : "Encaissement direct";
-                csv.AppendLine($"{p.Date:dd/MM/yyyy};{p.Date:HH:mm};{p.Patient?.NomComplet};{reference};{p.Montant:0.##};{p.Moyen}");
-            }
-            csv.AppendLine($";;;TOTAL;{mois.Sum(p => p.Montant):0.##};");
-            File.WriteAllText(dialog.FileName, csv.ToString(), Encoding.UTF8);
+            EcrireMois(dialog.FileName);
             Message = "✓ Journal du mois exporté.";
             Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
         }
@@ -161,6 +146,27 @@ public partial class CaisseViewModel(IDbContextFactory<DalbeDorDbContext> factor
         {
             Message = "⚠ Export impossible : " + ex.Message;
         }
+    }
+
+    /// <summary>Écrit les paiements du mois affiché dans le fichier CSV.</summary>
+    internal void EcrireMois(string fichier)
+    {
+        var m0 = new DateTime(DateSelectionnee.Year, DateSelectionnee.Month, 1);
+        var m1 = m0.AddMonths(1);
+        using var db = factory.CreateDbContext();
+        var mois = db.Paiements.Include(p => p.Patient)
+            .Where(p => p.Date >= m0 && p.Date < m1)
+            .OrderBy(p => p.Date)
+            .ToList();
+        var csv = new StringBuilder();
+        csv.AppendLine("Date;Heure;Patient;Reference;Montant (DA);Moyen");
+        foreach (var p in mois)
+        {
+            var reference = p.DevisId is not null ? $"Devis D-{p.DevisId:0000}" : "Encaissement direct";
+            csv.AppendLine($"{p.Date:dd/MM/yyyy};{p.Date:HH:mm};{p.Patient?.NomComplet};{reference};{p.Montant:0.##};{p.Moyen}");
+        }
+        csv.AppendLine($";;;TOTAL;{mois.Sum(p => p.Montant):0.##};");
+        File.WriteAllText(fichier, csv.ToString(), Encoding.UTF8);
     }
 
     [RelayCommand]

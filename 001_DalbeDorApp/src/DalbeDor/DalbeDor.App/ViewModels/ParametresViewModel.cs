@@ -75,22 +75,29 @@ public partial class ParametresViewModel : ObservableObject
         if (dialogue.ShowDialog() != true) return;
         try
         {
-            using var db = _factory.CreateDbContext();
-            var actions = db.JournalActions.OrderByDescending(j => j.Date).ToList();
-            var csv = new StringBuilder();
-            csv.AppendLine("Date de saisie;Utilisateur;Action;Details");
-            foreach (var a in actions)
-                csv.AppendLine(string.Join(";",
-                    Csv(a.Date.ToString("dd/MM/yyyy HH:mm:ss")), Csv(a.Utilisateur),
-                    Csv(a.Action), Csv(a.Details ?? "")));
-            // BOM en tête : Excel sait que c'est de l'UTF-8 (accents corrects).
-            File.WriteAllText(dialogue.FileName, csv.ToString(), new UTF8Encoding(true));
-            _audit.Log("Journal exporté", $"{actions.Count} ligne(s) vers {Path.GetFileName(dialogue.FileName)}");
-            MessageJournal = $"✓ {actions.Count} ligne(s) exportée(s).";
+            var nombre = EcrireJournal(dialogue.FileName);
+            MessageJournal = $"✓ {nombre} ligne(s) exportée(s).";
             System.Diagnostics.Process.Start(
                 new System.Diagnostics.ProcessStartInfo(dialogue.FileName) { UseShellExecute = true });
         }
         catch (Exception ex) { MessageJournal = "⚠ Export impossible : " + ex.Message; }
+    }
+
+    /// <summary>Écrit tout le journal dans le fichier CSV et inscrit l'export au journal ; rend le nombre de lignes.</summary>
+    internal int EcrireJournal(string fichier)
+    {
+        using var db = _factory.CreateDbContext();
+        var actions = db.JournalActions.OrderByDescending(j => j.Date).ToList();
+        var csv = new StringBuilder();
+        csv.AppendLine("Date de saisie;Utilisateur;Action;Details");
+        foreach (var a in actions)
+            csv.AppendLine(string.Join(";",
+                Csv(a.Date.ToString("dd/MM/yyyy HH:mm:ss")), Csv(a.Utilisateur),
+                Csv(a.Action), Csv(a.Details ?? "")));
+        // BOM en tête : Excel sait que c'est de l'UTF-8 (accents corrects).
+        File.WriteAllText(fichier, csv.ToString(), new UTF8Encoding(true));
+        _audit.Log("Journal exporté", $"{actions.Count} ligne(s) vers {Path.GetFileName(fichier)}");
+        return actions.Count;
     }
 
     private static string Csv(string valeur)
