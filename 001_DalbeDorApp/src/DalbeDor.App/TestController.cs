@@ -98,27 +98,43 @@ public partial class App
         }
 
         /// <summary>
-        /// Appairage de bout en bout contre le service du PC principal qui sert cette base jetable
-        /// (lancé avec les mêmes arguments --decalage-ports) : un poste A appairé par le chemin normal,
-        /// puis les contrôles de sécurité du poste B.
+        /// Appairage de bout en bout : le service du PC principal (DalbeDor.Serveur, à côté de l'application)
+        /// est lancé sur la base jetable avec les mêmes ports décalés ; un poste A est appairé par le chemin
+        /// normal, puis viennent les contrôles de sécurité du poste B.
         /// </summary>
         private string Appairage(string dossier)
         {
             Directory.CreateDirectory(dossier);
             Chemins.Racine = dossier;
-            var (pilote, detail) = _app.AppairerPosteSimule("DF-TESTA-1111-AAAA", "Poste A", dossier, _factory);
-            if (pilote is null) return "ECHEC appairage du poste A : " + detail;
-            pilote.Enregistrer(Chemins.ConfigPoste);
-            var annonce = ClientAppairage.Chercher(new[] { IPAddress.Loopback }, 2).First();
-            string licence;
-            using (var db = _factory.CreateDbContext())
-                licence = db.Cabinet.Select(c => c.LicenceSignee).FirstOrDefault() ?? "";
-            var maintenant = DateTime.UtcNow;
-            var verdict = Licence.Verifier(licence, maintenant, pilote.ClePilote, pilote.PiloteId);
-            var clientB = new ClientAppairage("DF-TESTB-2222-AAAA", Path.Combine(dossier, "b.key")) { Cabinet = annonce };
-            var sb = new StringBuilder("Poste A : " + detail + Environment.NewLine);
-            TesterAppairage(sb, pilote, verdict, licence, maintenant, _factory, clientB, annonce, dossier);
-            return sb.ToString();
+            var admin = _app._configServeur!;
+            var acces = new Npgsql.NpgsqlConnectionStringBuilder(admin.Chaine());
+            var exe = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "DalbeDor.Serveur.exe" : "DalbeDor.Serveur");
+            using var serveur = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe)
+            {
+                UseShellExecute = false, CreateNoWindow = true,
+                ArgumentList = { "--hote", admin.Hote, "--port", admin.Port.ToString(), "--utilisateur", admin.Utilisateur,
+                    "--mot-de-passe", acces.Password ?? "", "--base", admin.Base, "--racine", dossier,
+                    "--decalage-ports", Ports.Decalage.ToString() },
+            }) ?? throw new InvalidOperationException("DalbeDor.Serveur introuvable.");
+            try
+            {
+                for (var fin = DateTime.UtcNow.AddSeconds(90); !File.Exists(Chemins.ConfigPoste); Thread.Sleep(500))
+                    if (DateTime.UtcNow > fin || serveur.HasExited) return "ECHEC le service du PC principal n'a pas démarré";
+                Thread.Sleep(1000);
+                var pilote = ConfigServeur.Charger(new[] { "--config", Chemins.ConfigPoste })!;
+                var (posteA, detail) = _app.AppairerPosteSimule("DF-TESTA-1111-AAAA", "Poste A", dossier, _factory);
+                var sb = new StringBuilder("  Poste A appairé par la fenêtre du gérant : " + Verdict(posteA is not null) + " (" + detail + ")" + Environment.NewLine);
+                var annonce = ClientAppairage.Chercher(new[] { IPAddress.Loopback }, 2).First();
+                string licence;
+                using (var db = _factory.CreateDbContext())
+                    licence = db.Cabinet.Select(c => c.LicenceSignee).FirstOrDefault() ?? "";
+                var maintenant = DateTime.UtcNow;
+                var verdict = Licence.Verifier(licence, maintenant, pilote.ClePilote, pilote.PiloteId);
+                var clientB = new ClientAppairage("DF-TESTB-2222-AAAA", Path.Combine(dossier, "b.key")) { Cabinet = annonce };
+                TesterAppairage(sb, pilote, verdict, licence, maintenant, _factory, clientB, annonce, dossier);
+                return sb.ToString();
+            }
+            finally { try { serveur.Kill(); } catch { } }
         }
     }
 }

@@ -182,6 +182,12 @@ WHERE c.contype = 'p' AND cl.relname = '" + tab + @"' AND array_length(c.conkey,
                     }
                 }
 
+                // Cabinet « demo » : ses lignes d'amorçage (actes, modèles, premier gérant…) cèdent la
+                // place aux données reprises, table par table, enfants d'abord.
+                foreach (var type in Enumerable.Reverse(ordre))
+                    if (attendus[type.ClrType] > 0)
+                        ScalaireNpgsql(ctx, $"DELETE FROM \"{type.GetTableName()}\"");
+
                 foreach (var type in ordre)
                 {
                     var clr = type.ClrType;
@@ -202,6 +208,7 @@ WHERE c.contype = 'p' AND cl.relname = '" + tab + @"' AND array_length(c.conkey,
                 if (recusPaiements != paiements)
                     throw new InvalidOperationException("Contrôle d'intégrité échoué (encaissements).");
 
+                ctx.Cabinet.ExecuteUpdate(s => s.SetProperty(c => c.Origine, "v1.4"));   // plus « demo » : la reprise ne se refera pas
                 FixerSequences();
                 tx.Commit();
                 });
