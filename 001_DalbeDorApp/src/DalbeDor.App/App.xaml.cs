@@ -166,6 +166,19 @@ public partial class App : Application
             }
             attente.Etape("Connexion au PC principal…");
             var (issue, messageConnexion, deplace) = await JoindreServeurAsync(config);
+            // PC principal injoignable : on réessaie, on saisit son adresse, ou on quitte.
+            while (issue == IssueConnexion.Injoignable)
+            {
+                attente.Hide();
+                var choix = new AdresseServeurWindow(messageConnexion, config.Hote);
+                choix.ShowDialog();
+                if (choix.Resultat == AdresseServeurWindow.Choix.Quitter) { Shutdown(0); return; }
+                if (choix.Resultat == AdresseServeurWindow.Choix.Adresse) (config.Hote, deplace) = (choix.Adresse, true);
+                attente.Show();
+                bool retrouve;
+                (issue, messageConnexion, retrouve) = await JoindreServeurAsync(config);
+                deplace |= retrouve;
+            }
             if (issue != IssueConnexion.Ok)
             {
                 attente.Hide();
@@ -465,9 +478,7 @@ public partial class App : Application
         {
             try
             {
-                System.Windows.MessageBox.Show(
-                    "Un autre poste vient de modifier la même information. Votre dernière action n'a pas été enregistrée : " +
-                    "rouvrez l'écran pour voir les données à jour, puis recommencez si besoin.",
+                System.Windows.MessageBox.Show(Concurrence.MessageConflit,
                     "DalbeDor — modification simultanée", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             }
             catch { /* fenêtre déjà en cours de fermeture */ }
