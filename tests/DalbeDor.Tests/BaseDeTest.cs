@@ -1,5 +1,9 @@
+using DalbeDor.App.Services;
 using DalbeDor.Commun;
 using DalbeDor.Data;
+using DalbeDor.Domain;
+using DalbeDor.Domain.Entities;
+using DalbeDor.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -36,6 +40,27 @@ public sealed class BaseDeTest : IDisposable
     }
 
     public DalbeDorDbContext Db() => Factory.CreateDbContext();
+
+    /// <summary>Ouvre la session du gérant amorcé, ou d'un utilisateur créé (droits par défaut du rôle, ou ceux donnés).</summary>
+    public Utilisateur Connecter(RoleUtilisateur role = RoleUtilisateur.Gerant, string? permissions = null)
+    {
+        using var db = Db();
+        var u = permissions is null ? db.Utilisateurs.FirstOrDefault(x => x.Role == role && x.Actif) : null;
+        if (u is null)
+        {
+            db.Utilisateurs.Add(u = new Utilisateur
+            {
+                Nom = permissions is null ? role.ToString() : $"{role} {db.Utilisateurs.Count()}", Role = role, Actif = true,
+                DateCreation = DateTime.Now, CodePinHash = Securite.HashPin("1234"), Permissions = permissions ?? Securite.PermissionsParDefaut(role),
+            });
+            db.SaveChanges();
+        }
+        Services.GetRequiredService<SessionService>().Ouvrir(u);
+        return u;
+    }
+
+    /// <summary>Un montant tel que les écrans l'affichent.</summary>
+    public static string Da(decimal montant) => $"{montant:N0} DA";
 
     public void Dispose()
     {

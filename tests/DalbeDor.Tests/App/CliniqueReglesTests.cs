@@ -13,7 +13,7 @@ public class CliniqueReglesTests
     public void Les_saisies_invalides_sont_refusees_avec_leur_message_et_rien_n_est_enregistre()
     {
         using var b = new BaseDeTest("saisies");
-        Poste.Connecter(b);
+        b.Connecter();
         Poste.Praticien(b);
         var agenda = Poste.Ecran<AgendaViewModel>(b);
         agenda.Load();
@@ -76,7 +76,7 @@ public class CliniqueReglesTests
             db.SaveChanges();
             db.Paiements.Add(new Paiement { PatientId = durand.Id, DevisId = attente.Id, Montant = 1000, Date = DateTime.Now });
         });
-        Poste.Connecter(b, RoleUtilisateur.Assistante);
+        b.Connecter(RoleUtilisateur.Assistante);
 
         var tableau = Poste.Ecran<DashboardViewModel>(b);
         tableau.Load();
@@ -94,7 +94,7 @@ public class CliniqueReglesTests
     public void Un_rendez_vous_a_une_date_passee_est_une_saisie_retroactive_consignee_au_journal()
     {
         using var b = new BaseDeTest("retroactif");
-        Poste.Connecter(b);
+        b.Connecter();
         Poste.Praticien(b);
         var agenda = Poste.Ecran<AgendaViewModel>(b);
         agenda.Load();
@@ -115,14 +115,14 @@ public class CliniqueReglesTests
         var (durand, dr) = (Poste.Patient(b, "Durand"), Poste.Praticien(b));
         Poste.Ecrire(b, db => db.AddRange(Poste.Rdv(durand, dr, DateTime.Today.AddHours(9), StatutRendezVous.Planifie),
             new Ordonnance { PatientId = durand.Id, Date = DateTime.Now, Lignes = { new LigneOrdonnance { Medicament = "Paracétamol 1 g" } } }));
-        Poste.Connecter(b, RoleUtilisateur.Assistante);
+        b.Connecter(RoleUtilisateur.Assistante);
         var agenda = Poste.Ecran<AgendaViewModel>(b);
         agenda.Load();
         Assert.False(agenda.PeutSupprimer);
         Assert.False(agenda.EffacerRendezVous(agenda.RendezVous[0]));
         Assert.Equal("⚠ Vous n'avez pas l'autorisation de supprimer cet élément.", agenda.Message);
 
-        Poste.Connecter(b, RoleUtilisateur.Praticien);
+        b.Connecter(RoleUtilisateur.Praticien);
         Assert.True(agenda.EffacerRendezVous(agenda.RendezVous[0]));
         Assert.True(agenda.EffacerRendezVous(agenda.RendezVous[0])); // redemandée : toujours une seule demande
         Assert.Equal("📨 Demande envoyée au gérant. La suppression sera effective après son accord.", agenda.Message);
@@ -138,7 +138,7 @@ public class CliniqueReglesTests
             demandes.Select(d => (d.Cible, d.Demandeur, d.Statut)));
         Assert.Equal((1, 1), Poste.Lire(b, db => (db.RendezVous.Count(), db.Ordonnances.Count())));
 
-        Poste.Connecter(b);
+        b.Connecter();
         Assert.True(Poste.Ecran<SuppressionService>(b).Approuver(demandes[0].Id));
         Assert.Equal((0, StatutDemandeSuppression.Approuvee, "Gérant"),
             Poste.Lire(b, db => (db.RendezVous.Count(), db.DemandesSuppression.Find(demandes[0].Id)!.Statut, db.DemandesSuppression.Find(demandes[0].Id)!.Approbateur)));
@@ -148,7 +148,7 @@ public class CliniqueReglesTests
     public void Une_fiche_modifiee_entre_temps_sur_un_autre_poste_n_est_pas_ecrasee()
     {
         using var b = new BaseDeTest("concurrence");
-        Poste.Connecter(b);
+        b.Connecter();
         var id = Poste.Patient(b, "Durand").Id;
         var vm = Poste.Ecran<PatientsViewModel>(b);
         vm.Load();
@@ -189,7 +189,7 @@ public class CliniqueReglesTests
     public void La_validite_d_un_devis_annonce_son_echeance_ou_son_expiration()
     {
         using var b = new BaseDeTest("validite");
-        Poste.Connecter(b);
+        b.Connecter();
         var cree = DateTime.Today.AddDays(-40).AddHours(9);
         Poste.Ecrire(b, db => db.Devis.Add(new Devis { PatientId = db.Patients.First().Id, DateCreation = cree, ValiditeJours = 30 }));
         var vm = Poste.Ecran<DevisViewModel>(b);

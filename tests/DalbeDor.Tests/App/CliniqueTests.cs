@@ -15,16 +15,6 @@ namespace DalbeDor.Tests.App;
 /// <summary>Le poste du cabinet dans les tests cliniques : session, écrans du conteneur, données d'appui.</summary>
 internal static class Poste
 {
-    /// <summary>Ouvre la session du gérant amorcé, ou d'un utilisateur créé avec les droits par défaut de son rôle.</summary>
-    public static void Connecter(BaseDeTest b, RoleUtilisateur role = RoleUtilisateur.Gerant)
-    {
-        using var db = b.Db();
-        var u = db.Utilisateurs.FirstOrDefault(x => x.Role == role) ?? db.Utilisateurs.Add(new Utilisateur { Nom = role.ToString(), Role = role,
-            CodePinHash = Securite.HashPin("1234"), Permissions = Securite.PermissionsParDefaut(role), DateCreation = DateTime.Now }).Entity;
-        db.SaveChanges();
-        b.Services.GetRequiredService<SessionService>().Ouvrir(u);
-    }
-
     public static T Ecran<T>(BaseDeTest b) where T : notnull => b.Services.GetRequiredService<T>();
 
     public static void Ecrire(BaseDeTest b, Action<DalbeDorDbContext> ecrire) { using var db = b.Db(); ecrire(db); db.SaveChanges(); }
@@ -42,8 +32,6 @@ internal static class Poste
 
     public static RendezVous Rdv(Patient p, Praticien dr, DateTime debut, StatutRendezVous statut, string? motif = null) =>
         new() { PatientId = p.Id, PraticienId = dr.Id, Debut = debut, Fin = debut.AddMinutes(30), Statut = statut, Motif = motif };
-
-    public static string Da(decimal montant) => $"{montant:N0} DA";
 
     /// <summary>
     /// L'odontogramme se dessine avec WPF (Size, Geometry), absent hors Windows : ouvrir une fiche charge tout
@@ -72,7 +60,7 @@ public class CliniqueTests
     public void Le_tableau_de_bord_chiffre_la_journee_alerte_et_ouvre_onglet_ou_fiche()
     {
         using var b = new BaseDeTest("tableau");
-        Poste.Connecter(b);
+        b.Connecter();
         var (durand, benali, dr) = (Poste.Patient(b, "Durand"), Poste.Patient(b, "Benali"), Poste.Praticien(b));
         var jour = DateTime.Today;
         Poste.Ecrire(b, db =>
@@ -94,7 +82,7 @@ public class CliniqueTests
 
         var shell = Poste.Ecran<ShellViewModel>(b);
         var tableau = Assert.IsType<DashboardViewModel>(shell.CurrentViewModel);
-        Assert.Equal((Poste.Da(10000), 2, 1, Poste.Da(3000), "33 %", 2, 1),
+        Assert.Equal((BaseDeTest.Da(10000), 2, 1, BaseDeTest.Da(3000), "33 %", 2, 1),
             (tableau.CaDuJour, tableau.RdvDuJour, tableau.DevisEnAttenteCount, tableau.DevisEnAttenteMontant,
              tableau.TauxNoShow, tableau.PatientsTotal, tableau.StockBas));
         Assert.Equal(new[] { ("00:00", "Amina Durand", "Dr Yacine Meziane", "Confirmé", "#44557E"), ("00:05", "Karim Benali", "Dr Yacine Meziane", "Absent", "#D9534F") },
@@ -112,7 +100,7 @@ public class CliniqueTests
     public void L_agenda_ajoute_un_rendez_vous_change_son_statut_rappelle_et_supprime()
     {
         using var b = new BaseDeTest("agenda");
-        Poste.Connecter(b);
+        b.Connecter();
         Poste.Praticien(b);
         var agenda = Poste.Ecran<AgendaViewModel>(b);
         agenda.Load();
@@ -152,7 +140,7 @@ public class CliniqueTests
     public void Les_patients_se_cherchent_se_creent_et_leur_fiche_se_complete()
     {
         using var b = new BaseDeTest("patients");
-        Poste.Connecter(b);
+        b.Connecter();
         var (durand, dr) = (Poste.Patient(b, "Durand"), Poste.Praticien(b));
         var prochain = DateTime.Today.AddDays(2).AddHours(10);
         Poste.Ecrire(b, db => db.RendezVous.AddRange(Poste.Rdv(durand, dr, DateTime.Today.AddDays(-7), StatutRendezVous.Honore, "Consultation"),
@@ -194,7 +182,7 @@ public class CliniqueTests
     public void Un_devis_se_compose_change_de_statut_se_regle_et_decompte_son_stock()
     {
         using var b = new BaseDeTest("devis");
-        Poste.Connecter(b);
+        b.Connecter();
         Poste.Ecrire(b, db => db.KitsActe.Add(new KitActe { ActeId = db.Actes.Single(a => a.Libelle == "Détartrage").Id, Quantite = 3,
             Article = new Article { Nom = "Gants", QuantiteStock = 10, PrixAchat = 50 } }));
         var vm = Poste.Ecran<DevisViewModel>(b);
@@ -208,9 +196,9 @@ public class CliniqueTests
         vm.LigneActe = vm.Actes.Single(a => a.Id == DevisViewModel.ActeAutre);
         (vm.LigneLibelle, vm.LignePrix) = ("Blanchiment", 15000);
         vm.AjouterLigneCommand.Execute(null);
-        Assert.Equal(Poste.Da(21000), vm.TotalText);
+        Assert.Equal(BaseDeTest.Da(21000), vm.TotalText);
         vm.SupprimerLigneCommand.Execute(vm.Lignes.Single(l => l.Libelle == "Blanchiment"));
-        Assert.Equal((Poste.Da(6000), Poste.Da(6000)), (vm.TotalText, vm.Devis.Single().Total));
+        Assert.Equal((BaseDeTest.Da(6000), BaseDeTest.Da(6000)), (vm.TotalText, vm.Devis.Single().Total));
 
         foreach (var (commande, statut) in new[] { (vm.AccepterCommand, "✓ Accepté"), (vm.RefuserCommand, "✗ Refusé"), (vm.RemettreEnAttenteCommand, "⏳ En attente") })
         {
@@ -219,14 +207,14 @@ public class CliniqueTests
         }
         vm.PaiementMontant = 2000;
         vm.AjouterPaiementCommand.Execute(null);
-        Assert.Equal((Poste.Da(2000), Poste.Da(4000)), (vm.PayeText, vm.ResteText));
+        Assert.Equal((BaseDeTest.Da(2000), BaseDeTest.Da(4000)), (vm.PayeText, vm.ResteText));
 
         vm.ValiditeJours = 5;
         Assert.Equal($"Valable jusqu'au {DateTime.Today.AddDays(5):dd/MM/yyyy} (plus que 5 j)", vm.ValiditeText);
-        Assert.Equal((Poste.Da(300), Poste.Da(5700)), (vm.CoutMatiereText, vm.MargeText));
+        Assert.Equal((BaseDeTest.Da(300), BaseDeTest.Da(5700)), (vm.CoutMatiereText, vm.MargeText));
 
         vm.DecompterStockCommand.Execute(null);
-        Assert.Equal(("✓ Consommables décomptés du stock.", Poste.Da(300) + " (décompté ✓)"), (vm.Message, vm.CoutMatiereText));
+        Assert.Equal(("✓ Consommables décomptés du stock.", BaseDeTest.Da(300) + " (décompté ✓)"), (vm.Message, vm.CoutMatiereText));
         Assert.Equal((5, 4m), Poste.Lire(b, db => (db.Devis.Single().ValiditeJours, db.Articles.Single().QuantiteStock)));
     }
 
@@ -234,7 +222,7 @@ public class CliniqueTests
     public void Une_ordonnance_se_redige_depuis_un_modele_et_le_gerant_la_supprime()
     {
         using var b = new BaseDeTest("ordonnance");
-        Poste.Connecter(b);
+        b.Connecter();
         var vm = Poste.Ecran<OrdonnancesViewModel>(b);
         vm.Load();
         vm.NouveauPatient = vm.Patients.Single(p => p.Nom == "Durand");

@@ -36,7 +36,7 @@ public sealed class GestionParametresTests : IDisposable
         using var b = new BaseDeTest("g_identite");
         File.WriteAllText(Path.Combine(_dossier, "a.json"), """{"NomCabinet":"Ancien","DossierDonnees":"D:\\v14"}""");
         File.WriteAllText(Path.Combine(_dossier, "b.json"), """{"NomCabinet":"Ancien","DossierDonnees":"E:\\v14"}""");
-        Gerance.Connecter(b);
+        b.Connecter();
         var vm = Ecran(b, "a.json");
         Assert.Equal("Cabinet dentaire", vm.NomCabinet);
         vm.NomCabinet = "Cabinet El Amel"; vm.Adresse = "12 rue Didouche, Alger"; vm.Telephone = "021 00 00 00"; vm.Praticien = "Dr Benali";
@@ -62,7 +62,7 @@ public sealed class GestionParametresTests : IDisposable
     public void Equipe_praticien_ajoute_desactive_puis_reactive()
     {
         using var b = new BaseDeTest("g_equipe");
-        Gerance.Connecter(b);
+        b.Connecter();
         var vm = Ecran(b);
         vm.AjouterPraticienCommand.Execute(null);
         Assert.StartsWith("⚠", vm.MessageEquipe);
@@ -81,7 +81,7 @@ public sealed class GestionParametresTests : IDisposable
     {
         using var b = new BaseDeTest("g_kits");
         Gerance.Ajouter(b, new Article { Nom = "Fraise diamantée" });
-        Gerance.Connecter(b);
+        b.Connecter();
         var vm = Ecran(b);
         vm.KitActeSel = vm.Actes.Single(a => a.Libelle == "Détartrage");
         vm.KitArticleSel = vm.ArticlesDispo.Single();
@@ -99,7 +99,7 @@ public sealed class GestionParametresTests : IDisposable
     public void Utilisateurs_crees_avec_droits_par_defaut_pin_reinitialise_et_journal_exporte()
     {
         using var b = new BaseDeTest("g_utilisateurs");
-        Gerance.Connecter(b);
+        b.Connecter();
         var session = b.Services.GetRequiredService<SessionService>();
         var vm = Ecran(b);
         Creer(vm, "Samia", RoleUtilisateur.Assistante, "4321");
@@ -129,7 +129,7 @@ public sealed class GestionParametresTests : IDisposable
     public void Le_dernier_gerant_actif_ne_peut_pas_etre_desactive()
     {
         using var b = new BaseDeTest("g_dernier_gerant");
-        var gerant = Gerance.Connecter(b);
+        var gerant = b.Connecter();
         var vm = Ecran(b);
         Creer(vm, "Nadia", RoleUtilisateur.Gerant, "5678");
         vm.BasculerActifUserCommand.Execute(gerant);
@@ -143,7 +143,7 @@ public sealed class GestionParametresTests : IDisposable
     public void Permissions_enregistrees_puis_relues_par_la_session()
     {
         using var b = new BaseDeTest("g_permissions");
-        Gerance.Connecter(b);
+        b.Connecter();
         var vm = Ecran(b);
         Creer(vm, "Karim", RoleUtilisateur.Praticien, "2468");
         vm.UtilisateurSel = vm.Utilisateurs.Single(u => u.Nom == "Karim");
@@ -168,7 +168,7 @@ public sealed class GestionParametresTests : IDisposable
             { MachineId = id, NomPc = nom, PremierTicks = ordre, DernierContactTicks = (DateTime.UtcNow - TimeSpan.FromHours(heures)).Ticks };
         Gerance.Ajouter(b, Poste("DF-ACCU", "ACCUEIL", 1, 0.1), Poste("DF-VIEU", "VIEUX", 2, 100), Poste(EmpreinteMateriel.MachineId, "ICI", 4, 2),
             new PosteCabinet { MachineId = "DF-RETI", NomPc = "REFORME", PremierTicks = 3, Retire = true });
-        Gerance.Connecter(b);
+        b.Connecter();
         var vm = Ecran(b);
         Assert.Equal(new[] { ("ACCUEIL", "en ligne"), ("VIEUX", "absent depuis plus de 72 h (place libérée)"),
                 ("ICI  (ce poste)", "vu il y a 2 h"), ("REFORME", "retiré") },
@@ -184,7 +184,7 @@ public sealed class GestionParametresTests : IDisposable
         Assert.Equal("en ligne", vm.Postes.Single(p => p.NomPc == "ACCUEIL").Presence);
         Assert.Equal(new[] { "Poste retiré", "Poste réintégré" }, Gerance.Journal(b));
         // Sans la permission « utilisateurs » : ni postes ni journal, et aucun retrait.
-        Gerance.Connecter(b, RoleUtilisateur.Praticien, string.Join(",", Securite.Toutes.Where(c => c != Securite.Utilisateurs)));
+        b.Connecter(RoleUtilisateur.Praticien, string.Join(",", Securite.Toutes.Where(c => c != Securite.Utilisateurs)));
         var sansDroit = Ecran(b);
         Assert.False(sansDroit.PeutGererUtilisateurs);
         Assert.Empty(sansDroit.Postes);
@@ -268,7 +268,7 @@ public sealed class GestionParametresTests : IDisposable
         var ord = new Ordonnance { PatientId = patient, Praticien = praticien, Date = DateTime.Today,
             Lignes = { new LigneOrdonnance { Medicament = "Amoxicilline 1 g" }, new LigneOrdonnance { Medicament = "Paracétamol 1 g" } } };
         Gerance.Ajouter(b, r1, r2, ord);
-        Gerance.Connecter(b, RoleUtilisateur.Praticien);
+        b.Connecter(RoleUtilisateur.Praticien);
         Assert.True(suppression.Traiter(CibleSuppression.RendezVous, r1.Id, "RDV de 9 h").EnAttente);
         Assert.True(suppression.Traiter(CibleSuppression.RendezVous, r2.Id, "RDV de 10 h").EnAttente);
         Assert.True(suppression.Traiter(CibleSuppression.Ordonnance, ord.Id, "Ordonnance du jour", "doublon").EnAttente);
@@ -284,7 +284,7 @@ public sealed class GestionParametresTests : IDisposable
         using var b = new BaseDeTest("g_suppressions");
         var suppression = b.Services.GetRequiredService<SuppressionService>();
         var (rdv1, rdv2, ord) = DemandesDeposees(b, suppression);
-        var gerant = Gerance.Connecter(b);
+        var gerant = b.Connecter();
         Assert.Equal(3, suppression.EnAttente());
         Assert.True(suppression.Approuver(Demande(b, CibleSuppression.RendezVous, rdv1)));
         Assert.True(suppression.Approuver(Demande(b, CibleSuppression.Ordonnance, ord)));
@@ -311,7 +311,7 @@ public sealed class GestionParametresTests : IDisposable
         var suppression = b.Services.GetRequiredService<SuppressionService>();
         var (rdv1, rdv2, ord) = DemandesDeposees(b, suppression);
         using (var db = b.Db()) { db.RendezVous.Remove(db.RendezVous.Single(r => r.Id == rdv1)); db.SaveChanges(); }
-        Gerance.Connecter(b);
+        b.Connecter();
         var demande = Demande(b, CibleSuppression.RendezVous, rdv1);
         Assert.True(suppression.Approuver(demande));
         Assert.False(suppression.Approuver(demande));

@@ -13,27 +13,7 @@ namespace DalbeDor.Tests.App;
 /// <summary>Les écrans de gestion dans les tests : session ouverte, écran tel que le conteneur du programme le donne.</summary>
 internal static class Gerance
 {
-    /// <summary>Session du gérant amorcé, ou d'un utilisateur créé (droits par défaut du rôle, ou ceux donnés).</summary>
-    public static Utilisateur Connecter(BaseDeTest b, RoleUtilisateur role = RoleUtilisateur.Gerant, string? permissions = null)
-    {
-        using var db = b.Db();
-        var u = permissions is null ? db.Utilisateurs.FirstOrDefault(x => x.Role == role && x.Actif) : null;
-        if (u is null)
-        {
-            db.Utilisateurs.Add(u = new Utilisateur
-            {
-                Nom = $"{role} {db.Utilisateurs.Count()}", Role = role, Actif = true, DateCreation = DateTime.Now,
-                CodePinHash = Securite.HashPin("1234"), Permissions = permissions ?? Securite.PermissionsParDefaut(role),
-            });
-            db.SaveChanges();
-        }
-        b.Services.GetRequiredService<SessionService>().Ouvrir(u);
-        return u;
-    }
-
-    public static T Ecran<T>(BaseDeTest b) where T : notnull { Connecter(b); return b.Services.GetRequiredService<T>(); }
-
-    public static string Da(decimal montant) => $"{montant:N0} DA";
+    public static T Ecran<T>(BaseDeTest b) where T : notnull { b.Connecter(); return b.Services.GetRequiredService<T>(); }
 
     public static void Ajouter(BaseDeTest b, params object[] entites) { using var db = b.Db(); db.AddRange(entites); db.SaveChanges(); }
 
@@ -64,7 +44,7 @@ public class GestionTests
         vm.MvtQuantite = "10"; vm.EntreeCommand.Execute(null);
         vm.MvtQuantite = "3"; vm.MvtNote = "Bloc 2"; vm.SortieCommand.Execute(null);
         Assert.Equal(("7 unité", false, 0), (vm.DetailStock, vm.Articles.Single().EstBas, vm.NbAlertes));
-        Assert.Equal(Gerance.Da(7 * 12.5m), vm.ValeurStockTotal);
+        Assert.Equal(BaseDeTest.Da(7 * 12.5m), vm.ValeurStockTotal);
         Assert.Equal(new[] { ("⬇ Sortie", "Bloc 2"), ("⬆ Entrée", "") }, vm.Mouvements.Select(m => (m.Type, m.Note)));
         Assert.Equal(new[] { "Entrée stock", "Sortie stock" }, Gerance.Journal(b));
     }
@@ -120,7 +100,7 @@ public class GestionTests
         vm.EnvoyerCommand.Execute(null);
         var t = Assert.Single(vm.Travaux);
         Assert.True(t.EnRetard && t.PeutRecevoir);
-        Assert.Equal((Gerance.Da(12000.5m), 1, 1), (t.Cout, vm.NbEnCours, vm.NbRetards));
+        Assert.Equal((BaseDeTest.Da(12000.5m), 1, 1), (t.Cout, vm.NbEnCours, vm.NbRetards));
         vm.MarquerRecuCommand.Execute(t);
         t = vm.Travaux.Single();
         Assert.Equal(("📥 Reçu", false, true), (t.Statut, t.EnRetard, t.PeutPoser));
@@ -151,14 +131,14 @@ public class GestionTests
         decimal[] Mois(DateTime jour) => new[] { (hier, 1000m), (DateTime.Now, 2500m), (loin, 7000m) }
             .Where(x => x.Item1.Year == jour.Year && x.Item1.Month == jour.Month).Select(x => x.Item2).ToArray();
         var ligne = Assert.Single(vm.Paiements);
-        Assert.Equal(("Encaissement direct", Gerance.Da(2500), "Espèces"), (ligne.Reference, ligne.Montant, ligne.Moyen));
-        Assert.Equal((Gerance.Da(2500), Gerance.Da(Mois(DateTime.Today).Sum())), (vm.TotalJour, vm.TotalMois));
+        Assert.Equal(("Encaissement direct", BaseDeTest.Da(2500), "Espèces"), (ligne.Reference, ligne.Montant, ligne.Moyen));
+        Assert.Equal((BaseDeTest.Da(2500), BaseDeTest.Da(Mois(DateTime.Today).Sum())), (vm.TotalJour, vm.TotalMois));
         Assert.Equal(new[] { "Encaissement" }, Gerance.Journal(b));
         vm.JourPrecedentCommand.Execute(null);
         Assert.Equal("Chèque", Assert.Single(vm.Paiements).Moyen);
-        Assert.Equal((Gerance.Da(1000), Gerance.Da(Mois(hier).Sum())), (vm.TotalJour, vm.TotalMois));
+        Assert.Equal((BaseDeTest.Da(1000), BaseDeTest.Da(Mois(hier).Sum())), (vm.TotalJour, vm.TotalMois));
         vm.AujourdhuiCommand.Execute(null);
-        Assert.Equal(Gerance.Da(2500), vm.TotalJour);
+        Assert.Equal(BaseDeTest.Da(2500), vm.TotalJour);
         var csv = Path.GetTempFileName();
         vm.EcrireMois(csv);
         var lignes = File.ReadAllLines(csv);
@@ -183,11 +163,11 @@ public class GestionTests
             new Paiement { PatientId = p, Montant = 9999, Date = new DateTime(DateTime.Today.Year - 1, 12, 31) });
         var vm = Gerance.Ecran<StatsViewModel>(b);
         vm.Load();
-        Assert.Equal((Gerance.Da(6500), Gerance.Da(6500), DateTime.Today.Month, Gerance.Da(6500)),
+        Assert.Equal((BaseDeTest.Da(6500), BaseDeTest.Da(6500), DateTime.Today.Month, BaseDeTest.Da(6500)),
             (vm.CaMois, vm.CaAnnee, vm.CaParMois.Count, vm.CaParMois[^1].Montant));
         var impaye = Assert.Single(vm.Impayes);
-        Assert.Equal((Gerance.Da(10000), Gerance.Da(4000), Gerance.Da(6000)), (impaye.Total, impaye.Paye, impaye.Reste));
-        Assert.Equal(Gerance.Da(6000), vm.TotalImpayes);
+        Assert.Equal((BaseDeTest.Da(10000), BaseDeTest.Da(4000), BaseDeTest.Da(6000)), (impaye.Total, impaye.Paye, impaye.Reste));
+        Assert.Equal(BaseDeTest.Da(6000), vm.TotalImpayes);
     }
 
     [Fact]
@@ -199,7 +179,7 @@ public class GestionTests
                 Lignes = { new LigneDevis { Libelle = "Couronne", PrixUnitaire = 25000 } } },
             new TravailLabo { PatientId = p, Nature = "Bridge", Cout = 8000, DateEnvoi = DateTime.Today },
             new Paiement { PatientId = p, Montant = 3000, Date = DateTime.Now });
-        Gerance.Connecter(b, RoleUtilisateur.Praticien, string.Join(",", Securite.Toutes.Where(c => c != Securite.Finances)));
+        b.Connecter(RoleUtilisateur.Praticien, string.Join(",", Securite.Toutes.Where(c => c != Securite.Finances)));
         var (labo, caisse, stats) = (b.Services.GetRequiredService<LaboViewModel>(),
             b.Services.GetRequiredService<CaisseViewModel>(), b.Services.GetRequiredService<StatsViewModel>());
         labo.Load(); caisse.Load(); stats.Load();
