@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using Microsoft.EntityFrameworkCore;
 using DalbeDor.Commun;
@@ -30,7 +28,7 @@ public class LicenseService
     public LicenseService(IDbContextFactory<DalbeDorDbContext> factory, ConfigServeur config)
     {
         _factory = factory; _config = config;
-        MachineId = IdentifiantDeCePc();
+        MachineId = EmpreinteMateriel.MachineId;
         PiloteDuCabinet = config.PiloteId;
     }
 
@@ -52,17 +50,6 @@ public class LicenseService
     public int JoursRestants { get; private set; }
     /// <summary>La base du cabinet a été restaurée depuis le lancement : les écrans montrent d'anciennes données.</summary>
     public bool DonneesRestaurees { get; private set; }
-
-    private static string IdentifiantDeCePc()
-    {
-        try { return EmpreinteMateriel.MachineId; }
-        catch
-        {
-            // WMI absent (hors Windows) : identifiant tiré du nom du PC.
-            return EmpreinteMateriel.VersIdentifiant(
-                SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName)).Take(15).ToArray());
-        }
-    }
 
     /// <summary>Relit la licence publiée par le PC principal et met à jour tout l'état.</summary>
     public void Verifier()

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using DalbeDor.Commun;
 
 namespace DalbeDor.App.Services;
 
@@ -16,8 +17,7 @@ public class LogoService
     private readonly string _chemin;
 
     public LogoService()
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "DalbeDor", "logo-cabinet.png")) { }
+        : this(Path.Combine(Chemins.Data, "logo-cabinet.png")) { }
 
     /// <summary>Fichier imposé (tests).</summary>
     internal LogoService(string chemin) => _chemin = chemin;
@@ -57,10 +57,7 @@ public class LogoService
             if (!EstImage(octets))
                 return (false, "⚠ Ce fichier n'est pas une image PNG, JPEG ou BMP valide.");
 
-            Directory.CreateDirectory(Path.GetDirectoryName(_chemin)!);
-            var temp = _chemin + ".tmp";
-            File.WriteAllBytes(temp, octets);
-            File.Move(temp, _chemin, true); // l'ancien logo ou le nouveau, jamais un fichier à moitié écrit
+            Cles.EcrireNeuf(_chemin, octets); // l'ancien logo ou le nouveau, jamais un fichier à moitié écrit
             return (true, "✓ Logo du cabinet enregistré : il figure désormais sur les documents PDF.");
         }
         catch (Exception ex) { return (false, "⚠ Logo non enregistré : " + ex.Message); }

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using DalbeDor.Commun;
 using DalbeDor.Data;
 
 namespace DalbeDor.App.Services;
@@ -33,8 +34,7 @@ public class ParametresService
     public Parametres Courant { get; private set; }
 
     public ParametresService(IDbContextFactory<DalbeDorDbContext> factory)
-        : this(factory, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "DalbeDor", "parametres.json")) { }
+        : this(factory, Path.Combine(Chemins.Data, "parametres.json")) { }
 
     /// <summary>Fichier local imposé (tests).</summary>
     internal ParametresService(IDbContextFactory<DalbeDorDbContext> factory, string chemin)
