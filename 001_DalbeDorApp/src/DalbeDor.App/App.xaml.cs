@@ -147,8 +147,8 @@ public partial class App : Application
         {
             if (testsSeulement.Length > 0)
             {
-                // Contrôleur d'automatisation : réservé au mode mono-PC.
-                if (ConfigServeur.Charger(Array.Empty<string>()) != null) { CodeFin(1); return; }
+                // Contrôleur d'automatisation : réservé au mode mono-PC (le PC principal, dont la base est locale).
+                if (ConfigServeur.Charger(Array.Empty<string>()) != null && !File.Exists(Chemins.ConfigAdmin)) { CodeFin(1); return; }
                 var factoryTest = PreparerBaseJetable();
                 if (factoryTest is null) { CodeFin(2); return; }
                 await Task.Run(() => PreparerBase(factoryTest));
