@@ -179,6 +179,17 @@ public partial class App : Application
                 (issue, messageConnexion, retrouve) = await JoindreServeurAsync(config);
                 deplace |= retrouve;
             }
+            // Poste retiré ou accès renouvelés : sa configuration est écartée, puis la demande d'accès refaite.
+            if (issue == IssueConnexion.AccesRefuse && !File.Exists(Chemins.ConfigAdmin))
+            {
+                attente.Hide();
+                WpfMessageBox.Show(messageConnexion + "\n\nRefaites la demande d'accès de ce poste.", "DalbeDor — PC principal",
+                    WpfMessageBoxButton.OK, WpfMessageBoxImage.Warning);
+                try { File.Move(config.Source, config.Source + ".retire-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), true); } catch { }
+                config = await ObtenirConfigurationAsync(attente);
+                if (config is null) { Shutdown(0); return; }
+                (issue, messageConnexion, deplace) = await JoindreServeurAsync(config);
+            }
             if (issue != IssueConnexion.Ok)
             {
                 attente.Hide();
