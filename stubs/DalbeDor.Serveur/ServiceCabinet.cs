@@ -153,20 +153,34 @@ sealed partial class ServiceCabinet
         Journal($"Compte du PC principal « {compte} » ; configuration du poste : {Chemins.ConfigPoste}");
     }
 
-    /// <summary>Début de l'essai, scellé au premier démarrage et jamais réécrit ensuite.</summary>
-    static long DebutEssai()
+    /// <summary>Début de l'essai, scellé au premier démarrage et jamais réécrit ensuite. Scellé disparu :
+    /// l'essai reste celui que porte la licence déjà publiée ; seul un cabinet qui n'en a jamais eu en commence un.</summary>
+    long DebutEssai()
     {
         var id = EmpreinteMateriel.MachineId;
-        var maintenant = DateTime.UtcNow.Ticks;
         if (!File.Exists(Chemins.Essai))
         {
-            Cles.EcrireNeuf(Chemins.Essai, Encoding.UTF8.GetBytes(Licence.Sceller(id, maintenant.ToString(CultureInfo.InvariantCulture))));
-            return maintenant;
+            var debut = DebutPublie() ?? DateTime.UtcNow.Ticks;
+            Cles.EcrireNeuf(Chemins.Essai, Encoding.UTF8.GetBytes(Licence.Sceller(id, debut.ToString(CultureInfo.InvariantCulture))));
+            return debut;
         }
         try { if (long.TryParse(Licence.Desceller(id, File.ReadAllText(Chemins.Essai)), NumberStyles.None, CultureInfo.InvariantCulture, out var t)) return t; }
         catch { }
         Journal("Scellé d'essai illisible : essai considéré comme terminé");
         return EssaiEcoule;
+    }
+
+    /// <summary>Début d'essai de la licence publiée dans la base ; null sans licence publiée. Une licence
+    /// que la clé du pilote ne reconnaît pas compte comme un essai terminé.</summary>
+    long? DebutPublie()
+    {
+        string? licence;
+        using (var db = Contexte()) licence = db.Cabinet.OrderBy(c => c.Id).Select(c => c.LicenceSignee).FirstOrDefault();
+        if (string.IsNullOrWhiteSpace(licence)) return null;
+        var debut = licence.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("debut=", StringComparison.Ordinal));
+        Journal("Scellé d'essai absent : l'essai reste celui de la licence déjà publiée");
+        return Licence.Verifier(licence, DateTime.UtcNow, _clePilotePublique).Pilote.Length > 0
+            && long.TryParse(debut?["debut=".Length..], NumberStyles.None, CultureInfo.InvariantCulture, out var t) ? t : EssaiEcoule;
     }
 
     /// <summary>Signe la licence du cabinet (code éditeur vérifié, sinon essai) et la publie dans la base.</summary>

@@ -1,5 +1,6 @@
 using System.Net;
 using DalbeDor.App.Services;
+using DalbeDor.App.ViewModels;
 using DalbeDor.Commun;
 using DalbeDor.Data;
 using DalbeDor.Domain.Entities;
@@ -102,6 +103,13 @@ public class StationsTests : IClassFixture<CabinetDeTest>
         var scelle = File.ReadAllText(Chemins.Essai);
         try
         {
+            var fin = licence.Expiration;                             // scellé effacé : l'essai ne recommence pas
+            _cabinet.Arreter();
+            File.Delete(Chemins.Essai);
+            _cabinet.Demarrer();
+            licence.Verifier();
+            Assert.Equal((EtatLicence.Essai, fin), (licence.Etat, licence.Expiration));
+
             _cabinet.Arreter();
             File.WriteAllText(Chemins.Essai, scelle.Replace(scelle[^3], scelle[^3] == '1' ? '2' : '1'));
             _cabinet.Demarrer();
@@ -120,6 +128,42 @@ public class StationsTests : IClassFixture<CabinetDeTest>
             File.WriteAllText(Chemins.Essai, scelle);
             _cabinet.Demarrer();
         }
+    }
+
+    [Fact]
+    public void Licence_refuse_un_poste_au_dela_de_ses_places_ou_retire()
+    {
+        // Des postes s'inscrivent après le PC principal jusqu'au premier refusé : l'essai compte 3 places.
+        var postes = new List<(string Machine, LicenseService Licence)>();
+        do
+        {
+            var machine = $"DF-TESTL-{postes.Count}000-AAAA";
+            var client = Poste(machine);
+            client.Demander("Poste " + postes.Count, (int)RoleUtilisateur.Assistante);
+            Accorder(machine);
+            var (config, _, _) = client.Recevoir(client.Etat());
+            client.Confirmer();
+            postes.Add((machine, DalbeDor.App.Composition.Construire(config).GetRequiredService<LicenseService>()));
+            postes[^1].Licence.Verifier();
+        } while (postes[^1].Licence.Valide && postes.Count <= Licence.PostesEssai);
+        var refuse = postes[^1].Licence;
+        Assert.False(refuse.Valide || refuse.CodeNecessaire);
+        Assert.Contains("3 poste(s), tous déjà occupés", refuse.MotifRefusReseau);
+
+        // Le gérant retire le premier de ces postes : sa place revient au dernier, et lui est refusé.
+        using (var db = Db()) _services.GetRequiredService<SessionService>().Ouvrir(db.Utilisateurs.First(u => u.Role == RoleUtilisateur.Gerant));
+        var parametres = _services.GetRequiredService<ParametresViewModel>();
+        using (var db = Db())
+        {
+            var id = db.Postes.Single(p => p.MachineId == postes[0].Machine).Id;
+            parametres.RetirerPosteCommand.Execute(parametres.Postes.Single(p => p.Id == id));
+        }
+        refuse.Verifier();
+        Assert.True(refuse.Valide, refuse.MotifRefusReseau);
+        var retire = postes[0].Licence;
+        retire.Verifier();
+        Assert.Equal(EtatLicence.Revoquee, retire.Etat);              // la surveillance ferme le poste en marche
+        Assert.Contains("retiré du cabinet", retire.MotifRefusReseau);
     }
 
     [Fact]

@@ -58,6 +58,7 @@ public class LicenseService
         {
             var maintenant = DateTime.UtcNow;
             string contenu;
+            (bool present, int rang) poste;
             try
             {
                 using var db = _factory.CreateDbContext();
@@ -66,6 +67,7 @@ public class LicenseService
                 var oid = OidBase(db);
                 if (_oid is not null && _oid != oid) DonneesRestaurees = true;
                 _oid ??= oid;
+                poste = Presence(db);
             }
             catch (Exception ex)
             {
@@ -80,6 +82,13 @@ public class LicenseService
                     + "Refaites la demande d'accès de ce poste.");
             else
                 verdict = Licence.Verifier(contenu, maintenant, _config.ClePilote, _config.PiloteId);
+            // Places de la licence : les postes non retirés, dans l'ordre de leur inscription (le PC principal en premier).
+            if (verdict.Valide && !poste.present)
+                verdict = verdict with { Valide = false, Motif = "Ce poste a été retiré du cabinet par le gérant. "
+                    + "Demandez-lui de le réintégrer (Paramètres, postes reliés)." };
+            else if (verdict.Valide && verdict.PostesAutorises > 0 && poste.rang >= verdict.PostesAutorises)
+                verdict = verdict with { Valide = false, Motif = $"La licence du cabinet prévoit {verdict.PostesAutorises} poste(s), "
+                    + "tous déjà occupés. Le gérant peut retirer un poste qui ne sert plus (Paramètres, postes reliés) pour libérer sa place." };
 
             bool codeNecessaire = !verdict.Valide
                 && (verdict.Etat == EtatLicence.EssaiTermine
@@ -120,6 +129,15 @@ public class LicenseService
         using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT oid FROM pg_database WHERE datname = current_database()";
         return Convert.ToInt64(cmd.ExecuteScalar());
+    }
+
+    /// <summary>Présence de ce poste relevée par le PC principal : retiré ou non, et son rang (0 = premier inscrit).</summary>
+    private static (bool present, int rang) Presence(DalbeDorDbContext db)
+    {
+        using var cmd = db.Database.GetDbConnection().CreateCommand();
+        cmd.CommandText = "SELECT present, rang FROM dalbedor_presence()";
+        using var lecteur = cmd.ExecuteReader();
+        return lecteur.Read() ? (lecteur.GetBoolean(0), lecteur.GetInt32(1)) : (false, -1);
     }
 
     /// <summary>Revérifie la licence toutes les 5 minutes, en arrière-plan.</summary>
