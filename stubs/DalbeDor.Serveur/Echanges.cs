@@ -30,7 +30,7 @@ sealed partial class ServiceCabinet
         tcp.Start();
         Journal($"Découverte sur le port {Ports.Decouverte}, appairage sur le port {Ports.Appairage}");
         Journal("Prêt");
-        try { await Task.WhenAll(Annoncer(udp, arret), Accueillir(tcp, arret), Renouveler(arret)); }
+        try { await Task.WhenAll(Annoncer(udp, arret), Accueillir(tcp, arret), Renouveler(arret), Kiosque(arret)); }
         catch (OperationCanceledException) when (arret.IsCancellationRequested) { }
         finally { tcp.Stop(); Journal("Arrêt du serveur"); }
     }

@@ -1,6 +1,6 @@
 // Doublure du service « DalbeDor Serveur » du PC principal (un autre programme, absent de ces fichiers).
 // Programme console : prépare la base du cabinet, publie la licence signée, répond à la découverte
-// et sert l'appairage des postes. Sans TLS ni durcissement des rôles PostgreSQL.
+// sert l'appairage des postes et le kiosque patient. Sans TLS ni durcissement des rôles PostgreSQL.
 using System.Runtime.InteropServices;
 using DalbeDor.Commun;
 

@@ -199,28 +199,38 @@ sealed partial class ServiceCabinet
         Journal($"Licence du cabinet publiée (mode {mode})");
     }
 
+    /// <summary>Lance pg_restore ou pg_dump avec le compte d'administration ; rend null, ou ses erreurs.</summary>
+    string? Outil(string nom, params string[] arguments)
+    {
+        var outil = string.IsNullOrWhiteSpace(_admin.DossierOutils) ? nom
+            : Path.Combine(_admin.DossierOutils, OperatingSystem.IsWindows() ? nom + ".exe" : nom);
+        var info = new ProcessStartInfo(outil) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
+        foreach (var a in new[] { "--no-password", "-h", _hote, "-p", _port.ToString(CultureInfo.InvariantCulture), "-U", _utilisateur }.Concat(arguments))
+            info.ArgumentList.Add(a);
+        if (MotDePasseDe(_admin) is { } mdp) info.Environment["PGPASSWORD"] = mdp;
+        string erreurs; int sortie;
+        try { using var p = Process.Start(info)!; erreurs = p.StandardError.ReadToEnd(); p.WaitForExit(); sortie = p.ExitCode; }
+        catch (Exception ex) { erreurs = $"{nom} est introuvable ({outil}) : {ex.Message}"; sortie = -1; }
+        return sortie == 0 ? null : string.IsNullOrWhiteSpace(erreurs) ? $"{nom} a rendu le code {sortie}." : erreurs.Trim();
+    }
+
     /// <summary>Restaure une sauvegarde pg_dump -Fc : dans une base provisoire d'abord, qui ne
-    /// remplace la base du cabinet qu'une fois la restauration réussie (nouvel OID).</summary>
+    /// remplace la base du cabinet qu'une fois la restauration réussie (nouvel OID), et après une
+    /// copie de sécurité de l'état actuel dans Chemins.Sauvegardes.</summary>
     string? RestaurerFichier(string fichier)
     {
         var provisoire = _base + "_restauration";
         Sql("postgres", $"DROP DATABASE IF EXISTS {Nom(provisoire)} WITH (FORCE)");
         Sql("postgres", $"CREATE DATABASE {Nom(provisoire)} TEMPLATE template0 ENCODING 'UTF8'");
-        var outil = string.IsNullOrWhiteSpace(_admin.DossierOutils) ? "pg_restore"
-            : Path.Combine(_admin.DossierOutils, OperatingSystem.IsWindows() ? "pg_restore.exe" : "pg_restore");
-        var info = new ProcessStartInfo(outil) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
-        foreach (var a in new[] { "--no-password", "--no-owner", "--no-privileges", "--exit-on-error",
-                     "-h", _hote, "-p", _port.ToString(CultureInfo.InvariantCulture), "-U", _utilisateur, "-d", provisoire, fichier })
-            info.ArgumentList.Add(a);
-        if (MotDePasseDe(_admin) is { } mdp) info.Environment["PGPASSWORD"] = mdp;
-        string erreurs; int sortie;
-        try { using var p = Process.Start(info)!; erreurs = p.StandardError.ReadToEnd(); p.WaitForExit(); sortie = p.ExitCode; }
-        catch (Exception ex) { erreurs = $"pg_restore est introuvable ({outil}) : {ex.Message}"; sortie = -1; }
-        if (sortie != 0)
+        var copie = Path.Combine(Directory.CreateDirectory(Chemins.Sauvegardes).FullName, $"avant-restauration-{DateTime.Now:yyyyMMdd-HHmmss}.dfsauv");
+        var echec = Outil("pg_restore", "--no-owner", "--no-privileges", "--exit-on-error", "-d", provisoire, fichier)
+            ?? (Outil("pg_dump", "-Fc", "-f", copie, _base) is { } refus ? "copie de sécurité impossible : " + refus : null);
+        if (echec is not null)
         {
             Sql("postgres", $"DROP DATABASE IF EXISTS {Nom(provisoire)} WITH (FORCE)");
-            return string.IsNullOrWhiteSpace(erreurs) ? $"pg_restore a rendu le code {sortie}." : erreurs.Trim();
+            return echec;
         }
+        Journal("Copie de sécurité de l'état actuel : " + copie);
         // Réussie : la base provisoire prend la place de celle du cabinet, puis tout est remis en état.
         NpgsqlConnection.ClearAllPools();
         Sql("postgres", $"DROP DATABASE {Nom(_base)} WITH (FORCE)");

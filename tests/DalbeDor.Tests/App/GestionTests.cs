@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using DalbeDor.App.Services;
 using DalbeDor.App.ViewModels;
 using DalbeDor.Domain;
@@ -206,13 +204,5 @@ public class GestionTests
         Assert.Equal(new[] { ("Omar", false), ("Lina", true), ("Ancienne", true) }, vm.Demandes.Select(d => (d.NomPatient, d.Traitee)));
         Assert.Equal(1, vm.NbEnAttente);
         Assert.Equal(new[] { "Demande de rendez-vous traitée" }, Gerance.Journal(b));
-
-        using (var db = b.Db()) { db.Cabinet.Single().AdresseIp = "127.0.0.1"; db.SaveChanges(); }
-        var kiosque = new TcpListener(IPAddress.Loopback, DalbeDor.Commun.Ports.Kiosque);
-        kiosque.Start();
-        try { vm.Load(); } finally { kiosque.Stop(); }
-        Assert.Equal($"✓ Kiosque patient en marche : http://127.0.0.1:{DalbeDor.Commun.Ports.Kiosque}/", vm.EtatKiosque);
-        vm.Load();
-        Assert.StartsWith("⚠ Le kiosque patient ne répond pas", vm.EtatKiosque);
     }
 }

@@ -30,6 +30,12 @@ public class StationsTests : IClassFixture<CabinetDeTest>
 
     DemandeAcces Demande(string machine) { using var db = Db(); return db.DemandesAcces.Where(d => d.IdPoste == machine).OrderByDescending(d => d.Id).First(); }
 
+    void OuvrirSessionGerant()
+    {
+        using var db = Db();
+        _services.GetRequiredService<SessionService>().Ouvrir(db.Utilisateurs.First(u => u.Role == RoleUtilisateur.Gerant));
+    }
+
     /// <summary>Ce que fait l'accord du gérant (DemandesAccesWindow.AccorderAcces) sur la demande.</summary>
     void Accorder(string machine, StatutDemandeAcces statut = StatutDemandeAcces.Acceptee)
     {
@@ -151,7 +157,7 @@ public class StationsTests : IClassFixture<CabinetDeTest>
         Assert.Contains("3 poste(s), tous déjà occupés", refuse.MotifRefusReseau);
 
         // Le gérant retire le premier de ces postes : sa place revient au dernier, et lui est refusé.
-        using (var db = Db()) _services.GetRequiredService<SessionService>().Ouvrir(db.Utilisateurs.First(u => u.Role == RoleUtilisateur.Gerant));
+        OuvrirSessionGerant();
         var parametres = _services.GetRequiredService<ParametresViewModel>();
         using (var db = Db())
         {
@@ -178,6 +184,35 @@ public class StationsTests : IClassFixture<CabinetDeTest>
         var eteint = _cabinet.Poste;
         (eteint.Port, eteint.CabinetId) = (1, null);
         Assert.Equal(IssueConnexion.Injoignable, ConnexionServeur.Joindre(eteint).issue);
+    }
+
+    [Fact]
+    public async Task Kiosque_patient_la_demande_postee_arrive_a_l_accueil()
+    {
+        using var http = new HttpClient();
+        var kiosque = $"http://127.0.0.1:{Ports.Kiosque}/";
+        Assert.Contains("name=\"telephone\"", await http.GetStringAsync(kiosque));
+        Task<HttpResponseMessage> Envoyer(string nom) => http.PostAsync(kiosque, new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["nom"] = nom, ["telephone"] = "0661 23 45 67", ["date"] = "2026-12-24", ["motif"] = "Douleur molaire" }));
+        Assert.Equal(HttpStatusCode.BadRequest, (await Envoyer(" ")).StatusCode);
+        Assert.Contains("Merci Nadia Kiosque", await (await Envoyer("Nadia Kiosque")).Content.ReadAsStringAsync());
+
+        OuvrirSessionGerant();
+        var shell = _services.GetRequiredService<ShellViewModel>();
+        shell.ShowDemandesCommand.Execute(null);
+        var accueil = Assert.IsType<ListeAttenteViewModel>(shell.CurrentViewModel);
+        Assert.StartsWith("✓ Kiosque patient en marche", accueil.EtatKiosque);
+        var demande = Assert.Single(accueil.Demandes);
+        Assert.Equal(("Nadia Kiosque", "0661 23 45 67", "24/12/2026", "Douleur molaire", "En attente"),
+            (demande.NomPatient, demande.Telephone, demande.DateSouhaitee, demande.Motif, demande.Statut));
+
+        _cabinet.Arreter();
+        try
+        {
+            accueil.Load();
+            Assert.StartsWith("⚠ Le kiosque patient ne répond pas", accueil.EtatKiosque);
+        }
+        finally { _cabinet.Demarrer(); }
     }
 
     [Fact]
