@@ -76,7 +76,7 @@ public sealed class ConfigServeur
         if (!string.IsNullOrEmpty(MotDePasseProtege))
             return System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(
                 Convert.FromBase64String(MotDePasseProtege), Entropie, System.Security.Cryptography.DataProtectionScope.LocalMachine));
-        return "";
+        return MotDePasse ?? "";
     }
 
     public string Chaine(string? baseForcee = null)

@@ -11,7 +11,10 @@ public class ConfigServeurTests
         var chemin = Path.Combine(Path.GetTempPath(), "df-config-" + Guid.NewGuid().ToString("N") + ".json");
         try
         {
-            new ConfigServeur { Hote = "pc-principal", Utilisateur = "poste_a", MotDePasse = "s3cret-Pg" }.Enregistrer(chemin);
+            var neuve = new ConfigServeur { Hote = "pc-principal", Utilisateur = "poste_a", MotDePasse = "s3cret-Pg" };
+            Assert.True(neuve.MotDePasseLisible());
+            Assert.Contains("Password=s3cret-Pg", neuve.Chaine()); // pas encore enregistrée
+            neuve.Enregistrer(chemin);
             Assert.DoesNotContain("s3cret-Pg", File.ReadAllText(chemin));
 
             var lue = ConfigServeur.Charger(new[] { "--config", chemin });
