@@ -193,9 +193,9 @@ sealed partial class ServiceCabinet
     ReponseServeur Restaurer(RequeteServeur r, IPAddress distant)
     {
         if (!IPAddress.IsLoopback(distant)) return Erreur("La restauration se demande sur le PC principal lui-même.");
-        var empreinte = Securite.HashPin(r.Pin);
         using (var db = Contexte())
-            if (!db.Utilisateurs.Any(u => u.Nom == r.Identifiant && u.Actif && u.Role == RoleUtilisateur.Gerant && u.CodePinHash == empreinte))
+            if (!db.Utilisateurs.Where(u => u.Nom == r.Identifiant && u.Actif && u.Role == RoleUtilisateur.Gerant).AsEnumerable()
+                    .Any(u => Securite.VerifierPin(r.Pin, u.CodePinHash)))
                 return Erreur("Identifiant ou code PIN de gérant incorrect.");
         if (!File.Exists(r.Code)) return Erreur("Sauvegarde introuvable : " + r.Code);
         Journal("Restauration de " + r.Code);

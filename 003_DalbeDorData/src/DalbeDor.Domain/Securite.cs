@@ -33,9 +33,23 @@ public static class Securite
 
     public static string Libelle(string cle) => Libelles.TryGetValue(cle, out var l) ? l : cle;
 
-    /// <summary>Empreinte d'un code PIN ; la même pour le même PIN, pour comparer à la connexion.</summary>
-    public static string HashPin(string pin)
-        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("DalbeDor|pin|" + pin)));
+    const int Iterations = 100_000;
+
+    /// <summary>Empreinte d'un code PIN, salée et lente (PBKDF2) : « pbkdf2$itérations$sel$empreinte ».</summary>
+    public static string HashPin(string pin) => Pbkdf2(pin, RandomNumberGenerator.GetBytes(16), Iterations);
+
+    static string Pbkdf2(string pin, byte[] sel, int iterations)
+        => $"pbkdf2${iterations}${Convert.ToHexString(sel)}${Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(pin, sel, iterations, HashAlgorithmName.SHA256, 32))}";
+
+    /// <summary>Le PIN correspond-il à l'empreinte enregistrée ? Les empreintes SHA-256 des bases existantes restent lues.</summary>
+    public static bool VerifierPin(string pin, string empreinte)
+    {
+        var p = empreinte.Split('$');
+        var calculee = p.Length == 4 && p[0] == "pbkdf2" && int.TryParse(p[1], out var n)
+            ? Pbkdf2(pin, Convert.FromHexString(p[2]), n)
+            : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("DalbeDor|pin|" + pin)));
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(calculee), Encoding.UTF8.GetBytes(empreinte));
+    }
 
     public static string PermissionsParDefaut(RoleUtilisateur role) => string.Join(",", role switch
     {

@@ -22,6 +22,10 @@ public class DemarrageTests
         Assert.False(session.VerifierPin(gerant, "1234"));
         Assert.True(session.VerifierPin(gerant, DbInitializer.PinInitial));
         Assert.True(gerant.DoitChangerPin);
+        // Empreinte salée : le même PIN n'a pas deux fois la même ; celles des bases existantes restent lues.
+        Assert.NotEqual(Securite.HashPin(DbInitializer.PinInitial), gerant.CodePinHash);
+        gerant.CodePinHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("DalbeDor|pin|" + DbInitializer.PinInitial)));
+        Assert.True(session.VerifierPin(gerant, DbInitializer.PinInitial));
         session.Ouvrir(gerant);
         Assert.Equal("Gérant", session.RoleLibelle);
         Assert.True(session.Peut("utilisateurs"));

@@ -23,7 +23,7 @@ public class BaseTests
             var gerant = db.Utilisateurs.Single();
             Assert.Equal(RoleUtilisateur.Gerant, gerant.Role);
             Assert.True(gerant.DoitChangerPin);
-            Assert.Equal(Securite.HashPin(DbInitializer.PinInitial), gerant.CodePinHash);
+            Assert.True(Securite.VerifierPin(DbInitializer.PinInitial, gerant.CodePinHash));
             Assert.Equal("demo", db.Cabinet.Single().Origine);
             Assert.NotEmpty(db.Actes);
             avant = Compte(db);

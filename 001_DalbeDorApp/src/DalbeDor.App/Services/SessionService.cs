@@ -29,6 +29,6 @@ public class SessionService
     }
     public bool Peut(string permission) => _perms.Contains(permission);
     public bool VerifierPin(Utilisateur u, string pin) =>
-        u.Actif && u.CodePinHash == Securite.HashPin(pin);
+        u.Actif && Securite.VerifierPin(pin, u.CodePinHash);
     private HashSet<string> _perms = new HashSet<string>();
 }
