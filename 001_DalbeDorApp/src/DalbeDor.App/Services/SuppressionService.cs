@@ -43,10 +43,13 @@ public class SuppressionService
         if (!EstApprobateur)
         {
             var depose = Deposer(cible, id, description, motif);
-            return (false, depose, "📨 Demande envoyée au gérant. La suppression sera effective après son accord.");
+            return (false, depose, depose ? "📨 Demande envoyée au gérant. La suppression sera effective après son accord."
+                : "⚠ La demande n'a pas pu être enregistrée : rien n'a été transmis au gérant. Réessayez.");
         }
 
-        return (Effacer(cible, id, description, _session.NomUtilisateur), false, "🗑 Supprimé (opération inscrite au journal).");
+        var efface = Effacer(cible, id, description, _session.NomUtilisateur) == true;
+        return (efface, false, efface ? "🗑 Supprimé (opération inscrite au journal)."
+            : "⚠ Rien n'a été supprimé : l'élément n'existe plus ou l'effacement a échoué.");
     }
 
     private bool Deposer(CibleSuppression cible, int id, string description, string? motif)
@@ -69,8 +72,9 @@ public class SuppressionService
         catch { return false; }
     }
 
-    /// <summary>Effacement effectif (appelé directement ou via l'approbation).</summary>
-    public bool Effacer(CibleSuppression cible, int id, string description, string auteur)
+    /// <summary>Effacement effectif (appelé directement ou via l'approbation) : true si effacé,
+    /// false si l'élément n'existe plus, null si l'effacement a échoué.</summary>
+    public bool? Effacer(CibleSuppression cible, int id, string description, string auteur)
     {
         try
         {
@@ -98,7 +102,7 @@ public class SuppressionService
             _audit.Log($"{Libelle(cible)} supprimé(e)", $"{description} — par {auteur}");
             return true;
         }
-        catch { return false; }
+        catch { return null; }
     }
 
     /// <summary>Le gérant approuve une demande : l'effacement est exécuté.</summary>
@@ -110,10 +114,11 @@ public class SuppressionService
             var d = db.DemandesSuppression.FirstOrDefault(x => x.Id == demandeId);
             if (d == null || d.Statut != StatutDemandeSuppression.EnAttente) return false;
             var ok = Effacer(d.Cible, d.CibleId, d.Description, d.Demandeur + " (approuvé par " + _session.NomUtilisateur + ")");
+            if (ok is null) return false; // échec : la demande reste en attente
             d.Statut = StatutDemandeSuppression.Approuvee;
             d.Approbateur = _session.NomUtilisateur;
             d.DateReponse = DateTime.Now;
-            if (!ok) d.Reponse = "L'élément n'existait plus au moment de l'approbation.";
+            if (ok == false) d.Reponse = "L'élément n'existait plus au moment de l'approbation.";
             db.SaveChanges();
             return true;
         }
