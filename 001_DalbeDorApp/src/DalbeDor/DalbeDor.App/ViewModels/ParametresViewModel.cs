@@ -193,21 +193,22 @@ public partial class ParametresViewModel : ObservableObject
         ChargerUtilisateurs();
     }
 
-    /// <summary>On remet le PIN à une valeur provisoire, l'utilisateur en choisira un nouveau.</summary>
+    /// <summary>On remet le PIN à une valeur provisoire tirée au hasard, l'utilisateur en choisira un nouveau.</summary>
     [RelayCommand]
     private void ReinitialiserPin(DalbeDor.Domain.Entities.Utilisateur? u)
     {
         if (u is null) return;
+        var provisoire = System.Security.Cryptography.RandomNumberGenerator.GetInt32(10000).ToString("D4");
         using var db = _factory.CreateDbContext();
         var entite = db.Utilisateurs.Find(u.Id);
         if (entite is not null)
         {
-            entite.CodePinHash = DalbeDor.Domain.Securite.HashPin("0000");
+            entite.CodePinHash = DalbeDor.Domain.Securite.HashPin(provisoire);
             entite.DoitChangerPin = true;
             db.SaveChanges();
         }
         _audit.Log("Réinitialisation du PIN", u.Nom);
-        MessageUsers = $"✓ PIN de « {u.Nom} » réinitialisé (0000). L'utilisateur devra le changer à la connexion.";
+        MessageUsers = $"✓ PIN de « {u.Nom} » réinitialisé ({provisoire}). L'utilisateur devra le changer à la connexion.";
     }
 
     [ObservableProperty] private string nomCabinet = "";
