@@ -132,8 +132,8 @@ public partial class DevisViewModel : ObservableObject
         foreach (var l in d.Lignes.Where(l => l.ActeId.HasValue))
             foreach (var k in kits.Where(k => k.ActeId == l.ActeId))
                 cout += k.Quantite * l.Quantite * (prix.TryGetValue(k.ArticleId, out var c) ? c : 0);
-        CoutMatiereText = d.StockConsomme ? $"{cout:N0} DA (décompté ✓)" : $"{cout:N0} DA";
-        MargeText = $"{total - cout:N0} DA";
+        CoutMatiereText = d.StockConsomme ? $"{Somme(cout)} (décompté ✓)" : Somme(cout);
+        MargeText = Somme(total - cout);
     }
 
     private void MajTexteValidite(DateTime expiration)
