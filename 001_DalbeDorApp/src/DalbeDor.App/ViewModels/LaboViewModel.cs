@@ -83,7 +83,9 @@ public partial class LaboViewModel : ObservableObject
     {
         if (NouveauPatient is null) { Message = "⚠ Choisissez un patient."; return; }
         if (string.IsNullOrWhiteSpace(NouvelleNature)) { Message = "⚠ Précisez la nature du travail (ex. : Couronne 26)."; return; }
-        decimal.TryParse((NouveauCout ?? "").Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var cout);
+        if (!decimal.TryParse((NouveauCout ?? "").Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var cout)
+            && !string.IsNullOrWhiteSpace(NouveauCout))
+        { Message = "⚠ Coût invalide (ex. : 12000,50)."; return; }
 
         using var db = _factory.CreateDbContext();
         db.TravauxLabo.Add(new TravailLabo
@@ -109,7 +111,7 @@ public partial class LaboViewModel : ObservableObject
         using var db = _factory.CreateDbContext();
         var t = db.TravauxLabo.Find(item.Id);
         if (t is not null) { t.Statut = statut; db.SaveChanges(); }
-        Message = statut == StatutLabo.Recu ? "✓ Marqué reçu du labo." : "✓ Prothèse posée — dossier clôturé.";
+        Message = statut switch { StatutLabo.Recu => "✓ Marqué reçu du labo.", StatutLabo.Envoye => "✓ Marqué envoyé au labo.", _ => "✓ Prothèse posée — dossier clôturé." };
         Recharger();
     }
 

@@ -288,6 +288,7 @@ public partial class PatientsViewModel : ObservableObject
                 }
                 _versionFiche = c.Entry(p).Property<uint>("xmin").CurrentValue;
             }
+            else { Message = "⚠ Cette fiche a été supprimée sur un autre poste : rien n'a été enregistré."; return; }
         }
         Message = "✓ Fiche patient enregistrée.";
         RechargerListe();
@@ -297,7 +298,7 @@ public partial class PatientsViewModel : ObservableObject
     private void GenererCertificat(string type)
     {
         if (DetailId == 0) { Message = "⚠ Sélectionnez un patient."; return; }
-        int.TryParse(CertJours, out var j);
+        if (!int.TryParse(CertJours, out var j) && type == "arret") { Message = "⚠ Nombre de jours d'arrêt invalide."; return; }
         try
         {
             var path = _pdf.GenererCertificat(DetailId, type, Math.Max(1, j), CertMotif);

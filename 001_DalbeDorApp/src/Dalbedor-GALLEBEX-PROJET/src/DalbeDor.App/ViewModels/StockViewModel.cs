@@ -124,8 +124,10 @@ public partial class StockViewModel : ObservableObject
     {
         if (string.IsNullOrWhiteSpace(NouveauNom))
         { MessageCreation = "⚠ Saisissez le nom de l'article."; return; }
-        ParseDecimal(NouveauSeuil, out var seuil);
-        ParseDecimal(NouveauPrix, out var prix);
+        // Un champ laissé vide vaut 0 ; une saisie illisible n'est pas remplacée en silence.
+        if ((!ParseDecimal(NouveauSeuil, out var seuil) && !string.IsNullOrWhiteSpace(NouveauSeuil))
+            || (!ParseDecimal(NouveauPrix, out var prix) && !string.IsNullOrWhiteSpace(NouveauPrix)))
+        { MessageCreation = "⚠ Seuil d'alerte ou prix d'achat invalide."; return; }
         int id;
         using (var db = _factory.CreateDbContext())
         {
