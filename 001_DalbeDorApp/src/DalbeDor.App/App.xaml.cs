@@ -335,6 +335,7 @@ public partial class App : Application
                 if (!hash.Equals(info.Sha256, StringComparison.OrdinalIgnoreCase)
                     || (info.Taille > 0 && new System.IO.FileInfo(fichier).Length != info.Taille))
                 {
+                    fs.Dispose(); // fermé avant d'effacer, sinon Windows refuse
                     try { System.IO.File.Delete(fichier); } catch { }
                     System.Windows.MessageBox.Show(MainWindow,
                         "Le fichier téléchargé est incomplet ou abîmé : la mise à jour n'a pas été lancée. Réessayez plus tard.",

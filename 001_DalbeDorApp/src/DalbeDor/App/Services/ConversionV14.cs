@@ -183,7 +183,11 @@ WHERE c.contype = 'p' AND cl.relname = '" + tab + @"' AND array_length(c.conkey,
                 }
 
                 // Cabinet « demo » : ses lignes d'amorçage (actes, modèles, premier gérant…) cèdent la
-                // place aux données reprises, table par table, enfants d'abord.
+                // place aux données reprises, table par table, enfants d'abord. Des saisies faites depuis
+                // en version 2 ne sont jamais effacées : s'il y en a, la reprise s'arrête là.
+                if (ctx.RendezVous.Any() || ctx.Soins.Any() || ctx.EtatsDent.Any() || ctx.MesuresParo.Any() || ctx.Ordonnances.Any()
+                    || ctx.Devis.Any() || ctx.Paiements.Any() || ctx.TravauxLabo.Any() || ctx.MouvementsStock.Any())
+                    throw new InvalidOperationException("la base du cabinet contient déjà des saisies de la nouvelle version, elles ne seront pas effacées.");
                 foreach (var type in Enumerable.Reverse(ordre))
                     if (attendus[type.ClrType] > 0)
                         ScalaireNpgsql(ctx, $"DELETE FROM \"{type.GetTableName()}\"");
@@ -435,6 +439,11 @@ WHERE c.contype = 'p' AND cl.relname = '" + tab + @"' AND array_length(c.conkey,
                         parametres, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
                 }
             }
+            return archive;
+        }
+        catch (Exception ex) when (File.Exists(archive))
+        {
+            rapport.Details.Add($"⚠ Ancienne base archivée : {archive}, mais la fin de sa mise à l'écart a échoué ({ex.Message}).");
             return archive;
         }
         catch (Exception ex)

@@ -46,7 +46,7 @@ public partial class PlanifierRdvWindow : Window
             CboPraticien.ItemsSource   = praticiens;
             CboPraticien.SelectedIndex = praticiens.Count > 0 ? 0 : -1;
         }
-        catch { /* le créneau sera refusé à l'enregistrement si aucun praticien */ }
+        catch (Exception ex) { TxtMessage.Text = "Impossible de charger les praticiens : " + ex.Message; }
 
         TxtHeure.Focus();
         TxtHeure.SelectAll();
