@@ -44,6 +44,9 @@ public class CliniqueReglesTests
             patients.AjouterParoCommand.Execute(null);
             Assert.Equal(message, patients.Message);
         }
+        patients.CertJours = "trois";
+        patients.CertificatArretCommand.Execute(null);
+        Assert.Equal("⚠ Nombre de jours d'arrêt invalide.", patients.Message);
 
         var devis = Poste.Ecran<DevisViewModel>(b);
         devis.Load();
@@ -86,8 +89,8 @@ public class CliniqueReglesTests
         var devis = Poste.Ecran<DevisViewModel>(b);
         devis.Load();
         devis.Selection = devis.Devis.Single(d => d.Statut == "⏳ En attente");
-        Assert.Equal(new[] { "—", "—", "—", "—", "—", "—", "—" }, new[] { devis.Selection.Total, devis.TotalText, devis.PayeText, devis.ResteText,
-            devis.Lignes[0].PrixUnitaire, devis.Lignes[0].SousTotal, devis.Paiements[0].Montant });
+        Assert.Equal(new[] { "—", "—", "—", "—", "—", "—", "—", "—", "—" }, new[] { devis.Selection.Total, devis.TotalText, devis.PayeText, devis.ResteText,
+            devis.Lignes[0].PrixUnitaire, devis.Lignes[0].SousTotal, devis.Paiements[0].Montant, devis.CoutMatiereText, devis.MargeText });
     }
 
     [Fact]

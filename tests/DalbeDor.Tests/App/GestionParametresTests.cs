@@ -7,6 +7,7 @@ using DalbeDor.Commun;
 using DalbeDor.Domain;
 using DalbeDor.Domain.Entities;
 using DalbeDor.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
@@ -108,9 +109,10 @@ public sealed class GestionParametresTests : IDisposable
         Assert.True(samia.DoitChangerPin && session.VerifierPin(samia, "4321"));
         using (var db = b.Db()) { db.Utilisateurs.Single(u => u.Nom == "Samia").DoitChangerPin = false; db.SaveChanges(); }
         vm.ReinitialiserPinCommand.Execute(samia);
-        Assert.True(Relire(b, "Samia").DoitChangerPin && session.VerifierPin(Relire(b, "Samia"), "0000"));
+        var provisoire = PinProvisoire(vm);
+        Assert.True(Relire(b, "Samia").DoitChangerPin && session.VerifierPin(Relire(b, "Samia"), provisoire));
         vm.BasculerActifUserCommand.Execute(samia);
-        Assert.False(session.VerifierPin(Relire(b, "Samia"), "0000"));
+        Assert.False(session.VerifierPin(Relire(b, "Samia"), provisoire));
         vm.BasculerActifUserCommand.Execute(samia);
         Assert.True(Relire(b, "Samia").Actif);
         vm.RafraichirJournalCommand.Execute(null);
@@ -123,7 +125,11 @@ public sealed class GestionParametresTests : IDisposable
         Assert.Equal("Date de saisie;Utilisateur;Action;Details", lignes[0]);
         Assert.EndsWith(";Gérant;Création utilisateur;Samia (Assistante)", lignes[2]);
         Assert.Equal("Journal exporté", Gerance.Journal(b)[^1]);
+        var pins = Enumerable.Range(0, 3).Select(_ => { vm.ReinitialiserPinCommand.Execute(samia); return PinProvisoire(vm); });
+        Assert.True(pins.Distinct().Count() > 1); // tiré au hasard, pas le même PIN pour tous
     }
+
+    private static string PinProvisoire(ParametresViewModel vm) => System.Text.RegularExpressions.Regex.Match(vm.MessageUsers, @"\((\d{4})\)").Groups[1].Value;
 
     [Fact]
     public void Le_dernier_gerant_actif_ne_peut_pas_etre_desactive()
@@ -305,7 +311,7 @@ public sealed class GestionParametresTests : IDisposable
     }
 
     [Fact]
-    public void Approbation_d_un_element_deja_efface_close_la_demande_sans_rien_effacer_d_autre()
+    public void Approbation_d_un_element_deja_efface_close_la_demande_et_un_effacement_en_echec_la_laisse_en_attente()
     {
         using var b = new BaseDeTest("g_deja_efface");
         var suppression = b.Services.GetRequiredService<SuppressionService>();
@@ -316,6 +322,11 @@ public sealed class GestionParametresTests : IDisposable
         Assert.True(suppression.Approuver(demande));
         Assert.False(suppression.Approuver(demande));
         Assert.False(suppression.Refuser(demande));
+        using (var db = b.Db()) db.Database.ExecuteSqlRaw("""
+            CREATE FUNCTION refus() RETURNS trigger LANGUAGE plpgsql AS $$ BEGIN RAISE EXCEPTION 'effacement impossible'; END $$;
+            CREATE TRIGGER refus BEFORE DELETE ON "Ordonnances" FOR EACH ROW EXECUTE FUNCTION refus();
+            """);
+        Assert.False(suppression.Approuver(Demande(b, CibleSuppression.Ordonnance, ord)));
         using var verif = b.Db();
         var d = verif.DemandesSuppression.Single(x => x.Id == demande);
         Assert.Equal(StatutDemandeSuppression.Approuvee, d.Statut);

@@ -36,7 +36,11 @@ public class GestionTests
         vm.AjouterArticleCommand.Execute(null);
         Assert.StartsWith("⚠", vm.MessageCreation);
         Assert.Empty(vm.Articles);
-        vm.NouveauNom = "Gants nitrile"; vm.NouveauSeuil = "5"; vm.NouveauPrix = "12,5";
+        vm.NouveauNom = "Gants nitrile"; vm.NouveauSeuil = "5"; vm.NouveauPrix = "12 DA";
+        vm.AjouterArticleCommand.Execute(null);
+        Assert.Equal("⚠ Seuil d'alerte ou prix d'achat invalide.", vm.MessageCreation);
+        Assert.Empty(vm.Articles);
+        vm.NouveauPrix = "12,5";
         vm.AjouterArticleCommand.Execute(null);
         Assert.True(Assert.Single(vm.Articles).EstBas && vm.DetailVisible);
         vm.MvtQuantite = "10"; vm.EntreeCommand.Execute(null);
@@ -93,7 +97,11 @@ public class GestionTests
         vm.EnvoyerCommand.Execute(null);
         Assert.StartsWith("⚠ Précisez", vm.Message);
         Assert.Empty(vm.Travaux);
-        vm.NouvelleNature = "Couronne 26"; vm.NouveauLabo = "Labo Sétif"; vm.NouveauCout = "12000,50";
+        vm.NouvelleNature = "Couronne 26"; vm.NouveauCout = "12 000";
+        vm.EnvoyerCommand.Execute(null);
+        Assert.Equal("⚠ Coût invalide (ex. : 12000,50).", vm.Message);
+        Assert.Empty(vm.Travaux);
+        vm.NouveauLabo = "Labo Sétif"; vm.NouveauCout = "12000,50";
         vm.NouvelleDateRetour = DateTime.Today.AddDays(-1);
         vm.EnvoyerCommand.Execute(null);
         var t = Assert.Single(vm.Travaux);

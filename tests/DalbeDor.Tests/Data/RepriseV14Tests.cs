@@ -179,7 +179,7 @@ public sealed class RepriseV14Tests : IDisposable
     }
 
     [Fact]
-    public void Un_refus_de_PostgreSQL_en_cours_d_import_ne_laisse_rien_et_garde_l_ancienne_base()
+    public void Un_refus_de_PostgreSQL_en_cours_d_import_ou_des_saisies_faites_en_v2_ne_laissent_rien_et_gardent_l_ancienne_base()
     {
         using var b = new BaseDeTest("reprise-echec");
         using (var db = b.Db())
@@ -197,5 +197,16 @@ public sealed class RepriseV14Tests : IDisposable
         Assert.Equal(avant, Contenu(b));
         Assert.True(File.Exists(source));
         Assert.Null(rapport.Archive);
+
+        using (var db = b.Db())
+        {
+            db.Database.ExecuteSqlRaw("""DROP TRIGGER refus ON "Paiements";""");
+            db.RendezVous.Add(new RendezVous { PatientId = db.Patients.First().Id, Praticien = new Praticien { Nom = "Benali" }, Debut = DateTime.Today, Fin = DateTime.Today.AddHours(1) });
+            db.SaveChanges();
+        }
+        rapport = ConversionV14.Convertir(source, b.Factory);
+        Assert.Contains("déjà des saisies de la nouvelle version", rapport.Message);
+        using (var db = b.Db()) Assert.Equal(("Benali", avant), (db.RendezVous.Select(r => r.Praticien!.Nom).Single(), Contenu(b)));
+        Assert.True(File.Exists(source));
     }
 }
