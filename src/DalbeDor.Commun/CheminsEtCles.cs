@@ -120,8 +120,7 @@ public static class Cles
             securiteFinale.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
             try
             {
-                var dacl = new FileInfo(chemin);
-                dacl.SetAccessControl(securiteFinale);
+                new FileInfo(chemin).SetAccessControl(securiteFinale);
             }
             catch (Exception e) when (e is UnauthorizedAccessException or InvalidOperationException)
             {
@@ -144,10 +143,10 @@ public static class Cles
         var acces = new DirectorySecurity();
         acces.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
         var heritage = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-        var compteurs = new List<WellKnownSidType> { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid };
+        var comptes = new List<WellKnownSidType> { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid };
         // Le compte NetworkService du moteur de base reçoit aussi le contrôle total.
-        if (compteMoteur) compteurs.Add(WellKnownSidType.NetworkServiceSid);
-        foreach (var sid in compteurs)
+        if (compteMoteur) comptes.Add(WellKnownSidType.NetworkServiceSid);
+        foreach (var sid in comptes)
             acces.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl, heritage, PropagationFlags.None, AccessControlType.Allow));
         if (lectureUtilisateurs)
             acces.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.ReadAndExecute, heritage, PropagationFlags.None, AccessControlType.Allow));

@@ -63,10 +63,10 @@ public sealed class ClientAppairage
     public (ConfigServeur Config, string Identifiant, string Pin) Recevoir(ReponseServeur r)
     {
         if (Cabinet == null) throw new InvalidOperationException("Aucun PC principal choisi.");
-        var en_clair = Appairage.Dechiffrer(_cle, Cabinet.Cle, r.Nonce!, r.Chiffre!, r.Tag!, MachineId);
-        var acces = System.Text.Json.JsonSerializer.Deserialize<AccesPoste>(en_clair, Json.Options)
+        var enClair = Appairage.Dechiffrer(_cle, Cabinet.Cle, r.Nonce!, r.Chiffre!, r.Tag!, MachineId);
+        var acces = System.Text.Json.JsonSerializer.Deserialize<AccesPoste>(enClair, Json.Options)
             ?? throw new InvalidDataException("Accès vides.");
-        System.Security.Cryptography.CryptographicOperations.ZeroMemory(en_clair);
+        CryptographicOperations.ZeroMemory(enClair);
         if (acces.CabinetId != Cabinet.Cabinet)
             throw new InvalidDataException("Réponse d'un autre cabinet.");
 

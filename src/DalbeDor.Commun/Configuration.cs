@@ -10,7 +10,7 @@ using Npgsql;
 public sealed class ConfigServeur
 {
     public string Hote { get; set; } = "127.0.0.1";
-    public int Port { get; set; } = 5433;
+    public int Port { get; set; } = Ports.Base;
     public string Base { get; set; } = "dalbedor";
     public string Utilisateur { get; set; } = "";
     /// <summary>Mot de passe PostgreSQL, chiffré au repos par DPAPI (portée machine).</summary>
@@ -56,11 +56,11 @@ public sealed class ConfigServeur
 
     public void Enregistrer(string chemin)
     {
-        var a_ecrire = (ConfigServeur)MemberwiseClone();
-        if (!string.IsNullOrEmpty(a_ecrire.MotDePasse) && string.IsNullOrEmpty(a_ecrire.MotDePasseProtege))
-            a_ecrire.MotDePasseProtege = Proteger(a_ecrire.MotDePasse);
-        a_ecrire.MotDePasse = null;
-        var json = JsonSerializer.Serialize(a_ecrire, new JsonSerializerOptions { WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
+        var aEcrire = (ConfigServeur)MemberwiseClone();
+        if (!string.IsNullOrEmpty(aEcrire.MotDePasse) && string.IsNullOrEmpty(aEcrire.MotDePasseProtege))
+            aEcrire.MotDePasseProtege = Proteger(aEcrire.MotDePasse);
+        aEcrire.MotDePasse = null;
+        var json = JsonSerializer.Serialize(aEcrire, new JsonSerializerOptions { WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
         // Atomicité : l'ancien contenu ou le nouveau, jamais un fichier à moitié écrit.
         Cles.EcrireNeuf(chemin, System.Text.Encoding.UTF8.GetBytes(json));
     }

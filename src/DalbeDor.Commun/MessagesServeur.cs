@@ -118,7 +118,7 @@ public sealed record AccesPoste {
     public int PortBase {
         get;
         init;
-    } = 5433;
+    } = Ports.Base;
     public string Base {
         get;
         init;

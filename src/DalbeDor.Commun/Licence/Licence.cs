@@ -13,7 +13,7 @@ namespace DalbeDor.Commun;
 ///
 /// Types d'accès :
 /// - code éditeur : lié au matériel du PC principal (schéma 1 ou 2) ;
-/// - licence de cabinet : signée par le PC principal (PHASE 57.2).
+/// - licence de cabinet : signée par le PC principal.
 /// </summary>
 public static class Licence
 {
@@ -157,7 +157,7 @@ public static class Licence
             ? donnees : null;
     }
 
-    // ── Licence signée par le PC principal (PHASE 57.2) ─────────────
+    // ── Licence signée par le PC principal ─────────────
     //
     // Le code saisi ouvre le mode du cabinet ; le PC principal publie ensuite une licence de
     // cabinet signée. L'empreinte du PC principal établit que la licence vient de ce cabinet.

@@ -22,7 +22,7 @@ public sealed record AnnonceCabinet
     public int PortAppairage { get; init; } = Ports.Appairage;
 
     /// <summary>Clé d'accès réseau (base64, DER SPKI). Vide sur les annonces
-    /// d'avant la phase 57.2.</summary>
+    /// des versions précédentes.</summary>
     public string Cle { get; init; } = "";
 
     /// <summary>Version de l'application du cabinet (YY.M.code), pour que les

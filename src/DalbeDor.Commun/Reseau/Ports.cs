@@ -12,7 +12,7 @@ public static class Ports
     /// <summary>Découverte réseau : les postes cherchent un cabinet déjà installé
     /// sans adresse écrite en dur dans les fichiers de configuration.</summary>
     public static int Decouverte => 45655 + Decalage;
-    /// <summary>Tablette partagée (PHASE 47b) : un PC supplémentaire affiche la salle
+    /// <summary>Tablette partagée : un PC supplémentaire affiche la salle
     /// d'attente en plein écran.</summary>
     public static int Kiosque => 5080 + Decalage;
 
