@@ -99,7 +99,7 @@ public partial class DevisViewModel : ObservableObject
         using var db = _factory.CreateDbContext();
         var d = db.Devis.Include(x => x.Patient).Include(x => x.Lignes).FirstOrDefault(x => x.Id == id);
         if (d is null) { DetailVisible = false; return; }
-        var pays = db.Paiements.Where(p => p.DevisId == id).OrderBy(p => p.Date).ToList();
+        var reglements = db.Paiements.Where(p => p.DevisId == id).OrderBy(p => p.Date).ToList();
         DetailVisible = true;
         DetailTitre = $"Devis D-{d.Id:0000}";
         DetailPatient = d.Patient?.NomComplet ?? "—";
@@ -113,12 +113,12 @@ public partial class DevisViewModel : ObservableObject
             Id = l.Id, Libelle = l.Libelle, Quantite = l.Quantite,
             PrixUnitaire = Somme(l.PrixUnitaire), SousTotal = Somme(l.SousTotal)
         }));
-        Paiements = new ObservableCollection<PaiementItem>(pays.Select(p => new PaiementItem
+        Paiements = new ObservableCollection<PaiementItem>(reglements.Select(p => new PaiementItem
         {
             Date = p.Date.ToString("dd/MM/yyyy"), Montant = Somme(p.Montant), Moyen = p.Moyen ?? ""
         }));
         var total = d.Total;
-        var paye = pays.Sum(p => p.Montant);
+        var paye = reglements.Sum(p => p.Montant);
         var reste = total - paye;
         TotalText = Somme(total);
         PayeText = Somme(paye);
