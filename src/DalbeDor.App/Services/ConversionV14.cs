@@ -128,8 +128,7 @@ public static class ConversionV14
                 ancienne.ChangeTracker.QueryTrackingBehavior = QueryTrackingBehavior.NoTracking;
 
                 // 2) Lecture par métadonnées, table par table, parents d'abord.
-                var model = ancienne.Model;
-                ordre = OrdreDInsertion(model);
+                ordre = OrdreDInsertion(ancienne.Model);
                 donnees = new Dictionary<Type, List<object>>();
                 foreach (var type in ordre)
                 {

@@ -523,8 +523,7 @@ public class PdfService
                         {
                             var tarif = tarifs.TryGetValue(s.Libelle, out var v) ? v : 0;
                             total += tarif;
-                            var cell = table.Cell().BorderBottom(1).BorderColor("#E4EAF0").Padding(4);
-                            cell.Text(s.Date.ToString("dd/MM/yyyy"));
+                            table.Cell().BorderBottom(1).BorderColor("#E4EAF0").Padding(4).Text(s.Date.ToString("dd/MM/yyyy"));
                             table.Cell().BorderBottom(1).BorderColor("#E4EAF0").Padding(4).Text(s.Libelle);
                             table.Cell().BorderBottom(1).BorderColor("#E4EAF0").Padding(4).AlignCenter()
                                 .Text(s.Dent?.ToString() ?? "—");
