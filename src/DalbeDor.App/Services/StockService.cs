@@ -45,13 +45,13 @@ public class StockService
             if (devis.StockConsomme)
                 return new ResultatStock(false, "⚠ Stock déjà décompté pour ce devis.", null);
 
-            var acteIds = devis.Lignes.Where(a => a.ActeId != null).Select(j => j.ActeId!.Value).Distinct().ToList();
+            var acteIds = devis.Lignes.Where(l => l.ActeId != null).Select(l => l.ActeId!.Value).Distinct().ToList();
             var kits = db.KitsActe.Where(k => acteIds.Contains(k.ActeId)).ToList();
             if (!kits.Any())
                 return new ResultatStock(false, "Aucun kit défini pour les actes de ce devis (voir Paramètres).", null);
 
             var manquants = new List<string>();
-            foreach (var ligne in devis.Lignes.Where(q => q.ActeId != null))
+            foreach (var ligne in devis.Lignes.Where(l => l.ActeId != null))
             foreach (var k in kits.Where(k => k.ActeId == ligne.ActeId))
             {
                 var article = db.Articles.Find(k.ArticleId);
