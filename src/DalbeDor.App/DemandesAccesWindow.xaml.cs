@@ -342,7 +342,7 @@ public partial class DemandesAccesWindow : Window
             if (db.Utilisateurs.Any(u => u.Nom == identifiant))
                 return (false, "⚠ Cet identifiant est déjà utilisé. Choisissez-en un autre.");
 
-            var graphe = Microsoft.EntityFrameworkCore.ExecutionStrategyExtensions.Execute(
+            var accordee = Microsoft.EntityFrameworkCore.ExecutionStrategyExtensions.Execute(
                 db.Database.CreateExecutionStrategy(), () =>
             {
                 using var dbEssai = _factory.CreateDbContext();
@@ -370,7 +370,7 @@ public partial class DemandesAccesWindow : Window
                 transaction.Commit();
                 return true;
             });
-            if (!graphe)
+            if (!accordee)
             {
                 Charger(false);
                 return (false, "⚠ Cette demande a changé entre-temps (nouvelle demande du poste, nouveau code). Vérifiez le code affiché à nouveau avant d'accorder.");
