@@ -84,8 +84,8 @@ public partial class DemandesAccesWindow : Window
 
             // On retient la demande actuellement affichée et ce que le gérant a commencé à saisir,
             // pour ne pas le faire repartir à zéro quand un autre poste ajoute une demande.
-            var idSurvegarde = _courante?.Id;
-            var codeSurvegarde = _courante?.CodeVerification;
+            var idSave = _courante?.Id;
+            var codeSave = _courante?.CodeVerification;
             var identifiantSave = TxtIdentifiant.Text;
             var pinSave = TxtPin.Text;
             var roleIndexSave = CboRole.SelectedIndex;
@@ -105,8 +105,8 @@ public partial class DemandesAccesWindow : Window
 
                 // On retrouve la demande affichée par son identifiant (la liste a pu se
                 // recomposer).
-                var retrouvee = fresh.FirstOrDefault(d => idSurvegarde is not null && d.Id == idSurvegarde);
-                if (idSurvegarde is null)
+                var retrouvee = fresh.FirstOrDefault(d => idSave is not null && d.Id == idSave);
+                if (idSave is null)
                 {
                     // Aucun choix volontaire : réalignement silencieux
                     if (!_choixRequis)
@@ -129,7 +129,7 @@ public partial class DemandesAccesWindow : Window
                     LstDemandes.SelectedItem = retrouvee;
                     // Le code du poste peut changer si le demandeur a refait sa demande après
                     // une déconnexion : dans ce cas on repasse en vérification obligatoire.
-                    if (retrouvee.CodeVerification == codeSurvegarde)
+                    if (retrouvee.CodeVerification == codeSave)
                     {
                         TxtIdentifiant.Text = identifiantSave;
                         TxtPin.Text = pinSave;
