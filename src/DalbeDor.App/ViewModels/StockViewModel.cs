@@ -56,7 +56,7 @@ public partial class StockViewModel : ObservableObject
 
     private void ChargerListe(DalbeDorDbContext db)
     {
-        var selection = _articleId;
+        var idSelectionne = _articleId;
         var list = db.Articles.OrderBy(a => a.Nom).ToList();
         Articles = new ObservableCollection<ArticleItem>(list.Select(a => new ArticleItem
         {
@@ -71,8 +71,8 @@ public partial class StockViewModel : ObservableObject
         NbAlertes = list.Count(a => a.QuantiteStock <= a.SeuilAlerte);
         ValeurStockTotal = $"{list.Sum(a => a.QuantiteStock * a.PrixAchat):N0} DA";
 
-        if (selection.HasValue)
-            Selection = Articles.FirstOrDefault(x => x.Id == selection.Value);
+        if (idSelectionne.HasValue)
+            Selection = Articles.FirstOrDefault(x => x.Id == idSelectionne.Value);
     }
 
     partial void OnSelectionChanged(ArticleItem? value)
