@@ -110,7 +110,7 @@ public partial class DashboardViewModel : ObservableObject
         Alertes.Clear();
         var today = DateTime.Today;
 
-        // Travaux de labo non rentrés (statut 0 = EnCours)
+        // Travaux de labo non rentrés (statut Envoye)
         var labosRetard = db.TravauxLabo.Include(t => t.Patient)
             .Where(t => t.Statut == StatutLabo.Envoye && t.DateRetourPrevue < today)
             .OrderBy(t => t.DateRetourPrevue).ToList();
