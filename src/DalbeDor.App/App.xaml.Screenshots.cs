@@ -270,8 +270,8 @@ public partial class App
         // 4. Le poste lit l'état et reçoit.
         var etat=client.Etat();
         if (etat.Etat!="accordee") return (null,"etat "+etat.Etat+" : "+etat.Motif);
-        var (config,identifiant,idPoste)=client.Recevoir(etat);
+        var (config,identifiant,pin)=client.Recevoir(etat);
         client.Confirmer();
-        return (config,identifiant+"/"+idPoste);
+        return (config,identifiant+"/"+pin);
     }
 }
