@@ -514,7 +514,7 @@ public partial class App : Application
     private string CapturerEcrans(string dossier)
     {
         Directory.CreateDirectory(dossier);
-        var mot = new System.Text.StringBuilder();
+        var compteRendu = new System.Text.StringBuilder();
 
         // Session ouverte sur un administrateur, à défaut le premier utilisateur.
         var session = _services!.GetRequiredService<SessionService>();
@@ -565,11 +565,11 @@ public partial class App : Application
                 fenetre.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Loaded);
                 var fichier = Path.Combine(dossier, nom + ".png");
                 var dims = Rendre((FrameworkElement)fenetre.Content!, fichier, 2.5);
-                mot.AppendLine($"OK   {nom}.png  ({vue}, {dims}, {new FileInfo(fichier).Length / 1024} Ko)");
+                compteRendu.AppendLine($"OK   {nom}.png  ({vue}, {dims}, {new FileInfo(fichier).Length / 1024} Ko)");
             }
             catch (Exception ex)
             {
-                mot.AppendLine($"KO   {nom} : {ex.Message}");
+                compteRendu.AppendLine($"KO   {nom} : {ex.Message}");
             }
         }
 
@@ -588,16 +588,16 @@ public partial class App : Application
             attente.UpdateLayout();
             var fichier = Path.Combine(dossier, "z0-ecran-attente.png");
             var dims = Rendre((FrameworkElement)attente.Content!, fichier, 2.0);
-            mot.AppendLine($"OK   z0-ecran-attente.png  ({dims}, {new FileInfo(fichier).Length / 1024} Ko)");
+            compteRendu.AppendLine($"OK   z0-ecran-attente.png  ({dims}, {new FileInfo(fichier).Length / 1024} Ko)");
             attente.Close();
         }
         catch (Exception ex)
         {
-            mot.AppendLine("KO   ecran d'attente : " + ex.Message);
+            compteRendu.AppendLine("KO   ecran d'attente : " + ex.Message);
         }
 
         // Zooms sur des éléments nommés, chacun dans sa section.
-        foreach (var (nom, fk, section, commande) in new (string Nom, string Fk, string? Section, ICommand? Cmd)[]
+        foreach (var (nom, element, section, commande) in new (string Nom, string Element, string? Section, ICommand? Cmd)[]
             {
                 ("z1-recette-du-jour", "ZoomKpi", null, shell.ShowDashboardCommand),
                 ("z2-agenda-du-jour", "ZoomAgendaJour", null, shell.ShowDashboardCommand),
@@ -614,20 +614,20 @@ public partial class App : Application
                 SelectionnerPremiereFiche(shell.CurrentViewModel, section);
                 fenetre.UpdateLayout();
                 fenetre.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Loaded);
-                var cible = Trouver(fenetre, fk);
-                if (cible is null) { mot.AppendLine($"KO   {nom} : élément « {fk} » introuvable"); continue; }
+                var cible = Trouver(fenetre, element);
+                if (cible is null) { compteRendu.AppendLine($"KO   {nom} : élément « {element} » introuvable"); continue; }
                 var fichier = Path.Combine(dossier, nom + ".png");
                 var dims = Rendre(cible, fichier, 2.0);
-                mot.AppendLine($"OK   {nom}.png  (zoom {fk}, {dims}, {new FileInfo(fichier).Length / 1024} Ko)");
+                compteRendu.AppendLine($"OK   {nom}.png  (zoom {element}, {dims}, {new FileInfo(fichier).Length / 1024} Ko)");
             }
             catch (Exception ex)
             {
-                mot.AppendLine($"KO   {nom} : {ex.Message}");
+                compteRendu.AppendLine($"KO   {nom} : {ex.Message}");
             }
         }
 
         fenetre.Close();
-        return mot.ToString();
+        return compteRendu.ToString();
     }
 
 
@@ -637,24 +637,24 @@ public partial class App : Application
     private static string GenererLogo(string dossier)
     {
         Directory.CreateDirectory(dossier);
-        var mot = new System.Text.StringBuilder();
+        var compteRendu = new System.Text.StringBuilder();
 
         var cadreLogo = Geometry.Parse(
             "M32,5 C21,5 13,11 11,23 C10,32 12,42 16,51 C18,56 20,60 23,60 C26,60 26,53 27,47 C28,42 29,40 32,40 C35,40 36,42 37,47 C38,53 38,60 41,60 C44,60 46,56 48,51 C52,42 54,32 53,23 C51,11 43,5 32,5 Z");
 
-        var nocturneCarnet = (Color)ColorConverter.ConvertFromString("#12141F");
-        var feu = (Color)ColorConverter.ConvertFromString("#C6A15B");
+        var nuit = (Color)ColorConverter.ConvertFromString("#12141F");
+        var or = (Color)ColorConverter.ConvertFromString("#C6A15B");
         var papier = (Color)ColorConverter.ConvertFromString("#FBF9F5");
 
         // (nom, fond, trait, contour : null = aucun, pastille ronde ou carré)
         var planches = new (string Nom, Color? Fond, Color Trait, Color? Creux, bool Pastille)[]
         {
-            ("profil-fond-nuit", nocturneCarnet, feu, null, true),
-            ("profil-fond-ivoire", papier, nocturneCarnet, feu, true),
-            ("profil-fond-or", feu, nocturneCarnet, null, true),
-            ("carre-fond-nuit", nocturneCarnet, feu, null, false),
-            ("transparent-or", null, feu, null, false),
-            ("transparent-nuit", null, nocturneCarnet, null, false),
+            ("profil-fond-nuit", nuit, or, null, true),
+            ("profil-fond-ivoire", papier, nuit, or, true),
+            ("profil-fond-or", or, nuit, null, true),
+            ("carre-fond-nuit", nuit, or, null, false),
+            ("transparent-or", null, or, null, false),
+            ("transparent-nuit", null, nuit, null, false),
         };
 
         foreach (var taille in new[] { 512, 1024, 2048 })
@@ -678,9 +678,9 @@ public partial class App : Application
                 }
 
                 // Logo centré, à 52 % de la planche.
-                var lig = taille * 0.52;
+                var cote = taille * 0.52;
                 var bbox = cadreLogo.Bounds;
-                var facteur = Math.Min(lig / bbox.Width, lig / bbox.Height);
+                var facteur = Math.Min(cote / bbox.Width, cote / bbox.Height);
                 var domaine = new TransformGroup();
                 domaine.Children.Add(new TranslateTransform(-bbox.X - bbox.Width / 2.0, -bbox.Y - bbox.Height / 2.0));
                 domaine.Children.Add(new ScaleTransform(facteur, facteur));
@@ -698,10 +698,10 @@ public partial class App : Application
             enc.Frames.Add(BitmapFrame.Create(rendu));
             var chemin = Path.Combine(dossier, $"dalbedor-{p.Nom}-{taille}.png");
             using (var flux = File.Create(chemin)) enc.Save(flux);
-            mot.AppendLine($"OK  {Path.GetFileName(chemin)}  ({new FileInfo(chemin).Length / 1024} Ko)");
+            compteRendu.AppendLine($"OK  {Path.GetFileName(chemin)}  ({new FileInfo(chemin).Length / 1024} Ko)");
         }
 
-        return mot.ToString();
+        return compteRendu.ToString();
     }
 
     /// <summary>Base de données provisoire d'un poste assistant, à supprimer à la fermeture.</summary>
