@@ -101,7 +101,7 @@ public partial class App : Application
             {
                 try { attente?.Show(); } catch { }
                 var sauvegarde = rapport.SauvegardeSaine;
-                rapport = await Task.Run(() => ConversionV14.ConvertirCoquille(sauvegarde, factory, source));
+                rapport = await Task.Run(() => ConversionV14.ConvertirDepuisSauvegarde(sauvegarde, factory, source));
                 try { attente?.Hide(); } catch { }
             }
         }

@@ -248,7 +248,7 @@ WHERE c.contype = 'p' AND cl.relname = '" + tab + @"' AND array_length(c.conkey,
     /// Reprise depuis la sauvegarde automatique saine quand l'ancienne base est endommagée : la
     /// sauvegarde est lue à sa place, et c'est l'ancienne base abîmée qui est archivée.
     /// </summary>
-    public static RapportConversion ConvertirCoquille(string sauvegarde, IDbContextFactory<DalbeDorDbContext> cible, string baseEndommagee)
+    public static RapportConversion ConvertirDepuisSauvegarde(string sauvegarde, IDbContextFactory<DalbeDorDbContext> cible, string baseEndommagee)
         => Convertir(sauvegarde, cible, null, baseEndommagee);
 
     /// <summary>Dernière sauvegarde automatique saine de l'ancienne installation, si elle existe.</summary>

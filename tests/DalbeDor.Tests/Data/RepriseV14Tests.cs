@@ -146,7 +146,7 @@ public sealed class RepriseV14Tests : IDisposable
         Assert.Equal(avant, Contenu(b));
         Assert.Equal(octets, File.ReadAllBytes(source));
 
-        rapport = ConversionV14.ConvertirCoquille(rapport.SauvegardeSaine!, b.Factory, source);
+        rapport = ConversionV14.ConvertirDepuisSauvegarde(rapport.SauvegardeSaine!, b.Factory, source);
 
         Assert.True(rapport.Reussie, rapport.Message);
         Assert.StartsWith("Haddad,Mansouri,Kaci | Nadia | Consultation,Couronne zircone", Contenu(b));
